@@ -3,18 +3,17 @@ using Android.Content;
 using Android.Media;
 using Android.Media.Audiofx;
 using Android.OS;
-using Android.Text;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Java.IO;
 using Java.Nio;
 using Java.Nio.Channels;
-using Java.Nio.Channels.Spi;
-using Java.Util.Concurrent;
 using SKMZ;
 using System;
 using Xamarin.Forms;
+
+[assembly: Dependency(typeof(SKeeperMama.Droid.AudioUtils))]
 
 namespace SKeeperMama.Droid
 {

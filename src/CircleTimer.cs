@@ -5,6 +5,7 @@ using Android.Views;
 using Android.Widget;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(SKeeperMama.CircleTimer), typeof(SKeeperMama.Droid.CircleTimerRenderer))]
 
 namespace SKeeperMama.Droid
 {

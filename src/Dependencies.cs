@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using Stream = System.IO.Stream;
 using System.Threading.Tasks;
 
 using Android.Bluetooth;
@@ -22,7 +23,6 @@ using Xamarin.Forms.Platform.Android;
 
 using XLabs.Ioc;
 
-using UtilDLL.Android;
 
 [assembly: Dependency(typeof(Dependencies))]
 

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 
 using Android.App;
-using Android.App.Job;
 
 using Android.Content;
 using Android.Content.PM;
@@ -13,7 +12,6 @@ using Android.Runtime;
 using Android.Bluetooth;
 
 using Android.Media;
-using Android.Speech;
 
 using Java.Lang;
 

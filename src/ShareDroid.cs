@@ -13,7 +13,8 @@ using Java.Util;
 using Java.Lang;
 using Android.Net;
 using Android.OS;
-using Java.Lang.Reflect;
+
+[assembly: Xamarin.Forms.Dependency(typeof(SKeeperMama.Droid.ShareDroid))]
 
 namespace SKeeperMama.Droid
 {
@@ -285,7 +286,7 @@ namespace SKeeperMama.Droid
 
 				var ftp = new FtpClient();
 				ftp.Credentials = new NetworkCredential("FTP_USER", "FTP_PASSWORD");
-				ftp.Host = "www.share-host.example";
+				ftp.Host = Setting.msFTPHost;
 				ftp.ConnectTimeout = 5000;
 
 				byte[] bufHTml = Encoding.UTF8.GetBytes(sHTMLText);

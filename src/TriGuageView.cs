@@ -4,6 +4,8 @@ using Android.Views;
 using Xamarin.Forms.Platform.Android;
 using Point = Xamarin.Forms.Point;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(SKeeperMama.TriGuage), typeof(SKeeperMama.Droid.TriGuageRenderer))]
+
 namespace SKeeperMama.Droid
 {
 	public class TriGuageView : View

@@ -1,0 +1,33 @@
+namespace SKeeperMama
+{
+	/// <summary>
+	/// App-wide settings that are not stored per user.
+	/// </summary>
+	public static class Setting
+	{
+		public static string strDebugTag = "SKeeperMama";
+		/// <summary>
+		/// PNG that shares draw into; MainActivity points it at the external cache folder.
+		/// </summary>
+		public static string msGraphFileName = "result.png";
+		/// <summary>
+		/// True on models whose audio mode is forced, so the audio mode check is skipped.
+		/// </summary>
+		public static bool mbDisableAMCheck = false;
+		/// <summary>
+		/// Host that takes the shared sound and its page under hbsounds/; tests point it at 127.0.0.1.
+		/// </summary>
+		public static string msFTPHost = "www.share-host.example";
+	}
+}
+
+namespace SKMZGeneral
+{
+	public static class LayoutParam
+	{
+		/// <summary>
+		/// Top padding of the shared layouts, room for a translucent status bar.
+		/// </summary>
+		public static int PADDING_TOP = 0;
+	}
+}
