@@ -182,7 +182,7 @@ namespace SKeeperMama.Droid
 
                     // The decompressed byte count is halved; an odd trailing byte is dropped.
                     short[] src = new short[mso.ToArray().Length / 2];
-                    System.Buffer.BlockCopy(mso.ToArray(), 0, src, 0, mso.ToArray().Length);
+                    System.Buffer.BlockCopy(mso.ToArray(), 0, src, 0, src.Length * 2);
                     return src;
                 }
             }
