@@ -199,7 +199,6 @@ namespace Android.Media
 			IsPlaying = true;
 		}
 		public void Stop() => IsPlaying = false;
-		public void Release() { IsPlaying = false; IsPrepared = false; }
 	}
 
 	public class MediaFormat : Java.Lang.Object
