@@ -32,7 +32,8 @@ namespace SKeeperMama
 		}
 
 		/// <summary>
-		/// 0 : text for e-mail and SMS. 1 : text for apps, where &lt;!Z#&gt; stands for the link to the sound page.
+		/// 0 : text for e-mail and SMS. 1 : text for apps, ending with the line of the link to the sound page:
+		/// &lt;!Z#&gt; stands for it, except for a lullaby or an adult, where the link is appended.
 		/// </summary>
 		public static string GetShareText(int nKind)
 		{
@@ -40,7 +41,12 @@ namespace SKeeperMama
 			{
 				return "Listen to the heartbeat recorded with SKeeper mama.\nBPM : " + MeasureView.mnCurrBPM + "\n";
 			}
-			return "Listen to the heartbeat recorded with SKeeper mama.\n<!Z#>\nBPM : " + MeasureView.mnCurrBPM + "\n#heartbeat #SKeeper\n";
+			string sText = "Listen to the heartbeat recorded with SKeeper mama.\nBPM : " + MeasureView.mnCurrBPM + "\n\n#heartbeat #SKeeper\n";
+			if (ShareView.msLullabyBuf != null || ProfileInfo.IsAdultMode())
+			{
+				return sText;
+			}
+			return sText + "<!Z#>\n";
 		}
 
 		/// <summary>
