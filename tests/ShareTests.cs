@@ -13,10 +13,14 @@ using Xunit;
 public class ShareTests
 {
 	static readonly string msHost = Setting.msFTPHost;
+	static ProfileInfo mPf;
+	static string[] masApps;
 
 	static IShareSNS Start(int nMode)
 	{
 		Host.Start();
+		mPf = ProfileInfo.mPfCurr;
+		masApps = PackageManager.InstalledPackages.ToArray();
 		var s = Host.Beats(120, 4);
 		s.CopyTo(CSKMZAudio.mRawBuffer, 0);
 		CSKMZAudio.mWaveIndex = s.Length;
@@ -26,10 +30,11 @@ public class ShareTests
 
 	static void Restore()
 	{
-		ProfileInfo.mPfCurr = null;
+		ProfileInfo.mPfCurr = mPf;
 		Setting.msFTPHost = msHost;
 		ShareView.msLullabyBuf = null;
-		lock (PackageManager.InstalledPackages) PackageManager.InstalledPackages.Clear();
+		PackageManager.InstalledPackages.Clear();
+		PackageManager.InstalledPackages.UnionWith(masApps);
 	}
 
 	static int Run(Action<Action<int>> send)
