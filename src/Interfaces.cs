@@ -102,7 +102,8 @@ namespace SKeeperMama
 	}
 
 	/// <summary>
-	/// Each completes with 0 when sharing starts, 2 when the app is missing, 3 when the upload fails.
+	/// E-mail and SMS complete with 0; the app shares complete only when they fail: 2 when the app is missing, 3 when
+	/// the upload fails.
 	/// </summary>
 	public interface IShareSNS
 	{
