@@ -73,6 +73,12 @@ namespace Android.Widget
 				mScrollX = Math.Max(0, Math.Min(value, max));
 			}
 		}
+		/// <summary>Measured again, the scroll stays within the child's width, as Android's layout keeps it.</summary>
+		protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
+		{
+			base.OnMeasure(widthMeasureSpec, heightMeasureSpec);
+			ScrollX = mScrollX;
+		}
 		protected override void OnDraw(Canvas canvas)
 		{
 			canvas.Save();

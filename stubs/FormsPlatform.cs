@@ -1,8 +1,9 @@
 // Stand-in for the Xamarin.Forms Android platform (Xamarin.Forms.Platform.Android, and the ExportRendererAttribute and
 // AndroidTitleBarVisibility that live in that assembly): Forms.Init sets Device.PlatformServices and registers exported
 // renderers and [Dependency] classes through Forms' own Registrar; LoadApplication shows App.MainPage, creating the
-// renderer of each element that has one and calling SetElement, lays the page out to the display and draws the native
-// views onto a Skia-backed canvas. Modal pages are the dialogs shown over the current page.
+// renderer of each element that has one and calling SetElement (anew each time a page is shown), lays the page out to
+// the display and draws page backgrounds and the native views onto a Skia-backed canvas. Modal pages are the dialogs
+// shown over the current page.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -178,23 +179,28 @@ namespace Xamarin.Forms.Platform.Android
 		private void Render(Page page)
 		{
 			var d = AndroidDevice.CurrentDevice.Display;
+			var screen = new Rectangle(0, 0, d.Width / d.Scale, d.Height / d.Scale);
 			CreateRenderers(page);
-			page.Layout(new Rectangle(0, 0, d.Width / d.Scale, d.Height / d.Scale));
-			if (page is MasterDetailPage md && md.Detail != null)
-				md.Detail.Layout(new Rectangle(0, 0, d.Width / d.Scale, d.Height / d.Scale));
+			// The master is a drawer over the detail; both take the whole screen.
+			if (page is IMasterDetailPageController mdc)
+				mdc.MasterBounds = mdc.DetailBounds = screen;
+			page.Layout(screen);
 			Console.WriteLine("[screen] " + Describe(page));
 			Draw();
 		}
 
 		private static void CreateRenderers(Element element)
 		{
-			if (element is VisualElement ve && GetRenderer(ve) == null)
+			// A page shown again gets new renderers, as on Android. Each element is backed by a native view there (the
+			// default one where none is exported), which Forms needs before it lays an element's children out.
+			if (element is VisualElement ve)
 			{
+				ve.IsPlatformEnabled = true;
 				var handler = Registrar.Registered.GetHandlerType(ve.GetType());
 				if (handler != null && typeof(IVisualElementRenderer).IsAssignableFrom(handler))
 				{
 					var r = (IVisualElementRenderer)Activator.CreateInstance(handler);
-					mRenderers.Add(ve, r);
+					mRenderers.AddOrUpdate(ve, r);
 					r.SetElement(ve);
 				}
 			}
@@ -206,7 +212,7 @@ namespace Xamarin.Forms.Platform.Android
 		public global::Android.Graphics.Bitmap Screen { get; private set; }
 		public global::Android.Graphics.Canvas Canvas { get; private set; }
 
-		/// <summary>Measures and draws the native view of each rendered element of the shown page (and of the modal pages over it), at the element's place.</summary>
+		/// <summary>Draws the background of each page and measures and draws the native view of each rendered element of the shown page (and of the modal pages over it), at the element's place.</summary>
 		public global::Android.Graphics.Canvas Draw()
 		{
 			var d = AndroidDevice.CurrentDevice.Display;
@@ -224,11 +230,18 @@ namespace Xamarin.Forms.Platform.Android
 
 		private static void DrawTree(Element element, global::Android.Graphics.Canvas canvas, double scale)
 		{
-			if (element is VisualElement ve && GetRenderer(ve) is IVisualElementRenderer r)
+			var ve = element as VisualElement;
+			var b = ve?.Bounds ?? Rectangle.Zero;
+			var origin = b.Location;
+			for (var p = ve?.Parent as VisualElement; p != null; p = p.Parent as VisualElement) origin = origin.Offset(p.X, p.Y);
+			if (ve is Page page && page.BackgroundColor != Color.Default)
 			{
-				var b = ve.Bounds;
-				var origin = ve.Bounds.Location;
-				for (var p = ve.Parent as VisualElement; p != null; p = p.Parent as VisualElement) origin = origin.Offset(p.X, p.Y);
+				var c = page.BackgroundColor;
+				var paint = new global::Android.Graphics.Paint { Color = new global::Android.Graphics.Color((int)(c.R * 255), (int)(c.G * 255), (int)(c.B * 255), (int)(c.A * 255)) };
+				canvas.DrawRect((float)(origin.X * scale), (float)(origin.Y * scale), (float)((origin.X + b.Width) * scale), (float)((origin.Y + b.Height) * scale), paint);
+			}
+			if (GetRenderer(ve) is IVisualElementRenderer r)
+			{
 				r.View.Measure((int)(b.Width * scale), (int)(b.Height * scale));
 				canvas.Save();
 				canvas.Translate((float)(origin.X * scale), (float)(origin.Y * scale));
