@@ -90,7 +90,8 @@ namespace SKeeperMama.Droid
 	/// </summary>
 	public class CircleTimerRenderer : ViewRenderer<CircleTimer, CircleTimerView>
 	{
-		private System.Timers.Timer mTimer;
+		// Static like mCTV: each renderer made for the control takes its commands, and one timer runs at a time.
+		private static System.Timers.Timer mTimer;
 		/// <summary>
 		/// Static, so the timer always drives the most recently created view.
 		/// </summary>
@@ -102,6 +103,7 @@ namespace SKeeperMama.Droid
 
 		public void StartTimer()
 		{
+			EndTimer();
 			mCTV.mnElapsedTimeInMs = 0;
 			mTimer = new System.Timers.Timer();
 			mTimer.Interval = 100;
