@@ -89,6 +89,8 @@ namespace SKeeperMama.Droid
 			mnWidthPixel = (int)(mpGraphCtrl.Bounds.Width / App.mfWRatio1440 * mfWRatio);
 			mnHeightPixel = (int)(mpGraphCtrl.Bounds.Height / App.mfHRatio2560 * mfHRatio);
 			mnGraphHeightPixel = mnHeightPixel - mnXLabelHeightPixel;
+			// base.OnMeasure has just reset the width, so SetWidth must size it again.
+			mcResults = -1;
 			SetWidth();
 		}
 
@@ -245,7 +247,7 @@ namespace SKeeperMama.Droid
 					{
 						int nIndex = inInfo.GetPSIIndex();
 						mPntDecb.SetARGB(255, TriGuageView.manColorR[nIndex], TriGuageView.manColorG[nIndex], TriGuageView.manColorB[nIndex]);
-						cy = GetYPixelPSI(inInfo.condition);
+						cy = GetYPixelPSI(inInfo.condition / 256);
 						canvas.DrawCircle(cx, cy, 10 * mfWRatio, mPntDecb);
 
 						if (i < mcResults - 1)
@@ -331,8 +333,6 @@ namespace SKeeperMama.Droid
 					{
 						int nIndex = inInfo.GetPSIIndex();
 						mPntDecb.SetARGB(255, TriGuageView.manColorR[nIndex], TriGuageView.manColorG[nIndex], TriGuageView.manColorB[nIndex]);
-						// In day mode the condition is divided by 256 before plotting, unlike
-						// month mode.
 						cy = GetYPixelPSI(inInfo.condition / 256);
 						canvas.DrawCircle(cx, cy, 15 * mfWRatio, mPntDecb);
 
@@ -405,7 +405,7 @@ namespace SKeeperMama.Droid
 				strToday = strToday.Substring(0, 10);
 
 				var hrList = mpGraphCtrl.mListResult[mcResults - 1];
-				if (hrList.logdate.CompareTo(strToday) == 0)
+				if (hrList.logdate.Substring(0, 10).CompareTo(strToday) == 0)
 				{
 					canvas.DrawText("Today", cx, fY, mPntLabel);
 				}
