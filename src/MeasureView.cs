@@ -24,6 +24,7 @@ namespace SKeeperMama
 		{
 			mCircleTimer = new CircleTimer
 			{
+				HorizontalOptions = LayoutOptions.Center,
 				WidthRequest = 1000 * App.mfWRatio1440,
 				HeightRequest = 1000 * App.mfWRatio1440,
 			};

@@ -55,6 +55,7 @@ namespace SKeeperMama
 			{
 				mnQnAScore = -1,
 				mnCurrBPM = MeasureView.mnCurrBPM,
+				HorizontalOptions = LayoutOptions.Center,
 				WidthRequest = 720 * App.mfWRatio1440,
 				HeightRequest = 640 * App.mfHRatio2560,
 			};
