@@ -37,8 +37,8 @@ namespace SKeeperMama
 		public int bpm;
 		public int regul1;		// regularity
 		public float leveldb;
-		public int condition;		// PSI << 8
-		public string logdate;		// "yyyy/MM/dd HH:mm:ss"
+		public int condition;		// PSI << 8 for a day's result, PSI for a month's
+		public string logdate;		// "yyyy/MM/dd"
 
 		/// <summary>
 		/// 0-4 by PSI, in steps of 20.

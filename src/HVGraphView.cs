@@ -247,7 +247,7 @@ namespace SKeeperMama.Droid
 					{
 						int nIndex = inInfo.GetPSIIndex();
 						mPntDecb.SetARGB(255, TriGuageView.manColorR[nIndex], TriGuageView.manColorG[nIndex], TriGuageView.manColorB[nIndex]);
-						cy = GetYPixelPSI(inInfo.condition / 256);
+						cy = GetYPixelPSI(inInfo.condition);
 						canvas.DrawCircle(cx, cy, 10 * mfWRatio, mPntDecb);
 
 						if (i < mcResults - 1)
@@ -333,6 +333,8 @@ namespace SKeeperMama.Droid
 					{
 						int nIndex = inInfo.GetPSIIndex();
 						mPntDecb.SetARGB(255, TriGuageView.manColorR[nIndex], TriGuageView.manColorG[nIndex], TriGuageView.manColorB[nIndex]);
+						// In day mode the condition is divided by 256 before plotting, unlike
+						// month mode.
 						cy = GetYPixelPSI(inInfo.condition / 256);
 						canvas.DrawCircle(cx, cy, 15 * mfWRatio, mPntDecb);
 
@@ -405,7 +407,7 @@ namespace SKeeperMama.Droid
 				strToday = strToday.Substring(0, 10);
 
 				var hrList = mpGraphCtrl.mListResult[mcResults - 1];
-				if (hrList.logdate.Substring(0, 10).CompareTo(strToday) == 0)
+				if (hrList.logdate.CompareTo(strToday) == 0)
 				{
 					canvas.DrawText("Today", cx, fY, mPntLabel);
 				}

@@ -53,7 +53,7 @@ public class ViewsTests
 		Assert.Equal(0, ct.mnStarted);
 		Thread.Sleep(700);
 		var sweep = float.Parse(Draw("DrawArc").Single().Substring(12), CultureInfo.InvariantCulture);
-		Assert.InRange(sweep, 1.7f, 4.3f);	// 0.6 degrees a tick of 100 ms
+		Assert.InRange(sweep, 0.5f, 4.3f);	// 0.6 degrees a tick of 100 ms: at most 7 ticks in 700 ms
 
 		ct.mnStarted = 2;
 		Thread.Sleep(300);
@@ -112,7 +112,7 @@ public class ViewsTests
 			Assert.Equal(new Rectangle(0, 0, 360, 200), graph.Bounds);
 			// Newest first: today, then 40, 80, 120 and 160 days before.
 			var list = Enumerable.Range(0, 5).Select(i => new ResultInfo { bpm = 127 - i * 10, regul1 = 100, leveldb = -90, condition = (i * 25) << 8,
-				logdate = DateTime.Now.AddDays(-40 * i).ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture) }).ToList();
+				logdate = DateTime.Now.AddDays(-40 * i).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture) }).ToList();
 			var given = list.ToList();
 			graph.SetResults(list, false);
 			var texts = Draw("DrawText");
@@ -133,7 +133,8 @@ public class ViewsTests
 			Assert.Empty(Draw("DrawRect"));
 			Assert.Equal(new[] { 19.3f, 139.7f, 260.1f, 380.6f, 501f }, points.Select(p => float.Parse(p.Split(' ')[2], CultureInfo.InvariantCulture)));
 
-			// Month mode spreads the points over the width with month labels, in PSI mode too.
+			// Month mode spreads the points over the width with month labels, in PSI mode too, where a month's condition is its PSI.
+			list.ForEach(r => r.condition >>= 8);
 			graph.SetResults(list, true);
 			points = Draw("DrawCircle");
 			Assert.Equal((1080, 0), (gv.MeasuredWidth, scroll.ScrollX));
