@@ -113,7 +113,8 @@ namespace Android.Media
 		public void Release() => IsRecording = false;
 	}
 
-	/// <summary>The speaker: keeps what is written, at the pace it plays, and fires OnPeriodicNotification each time the written frames pass the period.</summary>
+	/// <summary>The speaker: keeps what is written, at the pace it plays, and fires OnPeriodicNotification each time the written frames pass the period,
+	/// on the track's own event thread (Android posts it to a looper, never runs it on the writer's thread); release drops what is not yet delivered.</summary>
 	public class AudioTrack : Java.Lang.Object
 	{
 		public interface IOnPlaybackPositionUpdateListener
@@ -130,7 +131,8 @@ namespace Android.Media
 		private readonly List<short> mWritten = new List<short>();
 		private readonly int mBufferFrames;
 		private IOnPlaybackPositionUpdateListener mListener;
-		private int mPeriod, mNextNotify;
+		private int mPeriod, mNextNotify, mPending;
+		private System.Threading.Thread mEventThread;
 		private DateTime mStart;
 
 		public AudioTrack(Stream streamType, int sampleRate, ChannelOut channel, Encoding format, int bufferSizeInBytes, AudioTrackMode mode)
@@ -148,7 +150,24 @@ namespace Android.Media
 		public short[] Written() { lock (mWritten) return mWritten.ToArray(); }
 
 		public static int GetMinBufferSize(int sampleRate, ChannelOut channel, Encoding format) => 1024;
-		public void SetPlaybackPositionUpdateListener(IOnPlaybackPositionUpdateListener listener) => mListener = listener;
+		public void SetPlaybackPositionUpdateListener(IOnPlaybackPositionUpdateListener listener)
+		{
+			mListener = listener;
+			if (mEventThread == null) { mEventThread = new System.Threading.Thread(DeliverEvents) { IsBackground = true }; mEventThread.Start(); }
+		}
+		private void DeliverEvents()
+		{
+			while (true)
+			{
+				lock (mWritten)
+				{
+					while (mPending == 0 && !IsReleased) System.Threading.Monitor.Wait(mWritten);
+					if (IsReleased) return;
+					mPending--;
+				}
+				mListener.OnPeriodicNotification(this);
+			}
+		}
 		public void SetPositionNotificationPeriod(int periodInFrames) { mPeriod = periodInFrames; mNextNotify = PlaybackHeadPosition + periodInFrames; }
 		public void Play() { if (!IsPlaying) { IsPlaying = true; mStart = DateTime.UtcNow.AddSeconds(-mWritten.Count / (double)SampleRate / TimeScale); } }
 
@@ -165,17 +184,17 @@ namespace Android.Media
 			if (IsReleased) return -3;
 			if (IsPlaying) WaitUntil(mStart, mWritten.Count + sizeInShorts - mBufferFrames, SampleRate);
 			int n = Math.Max(0, Math.Min(sizeInShorts, audioData.Length - offsetInShorts));
-			lock (mWritten) mWritten.AddRange(new ArraySegment<short>(audioData, offsetInShorts, n));
-			while (mListener != null && mPeriod > 0 && PlaybackHeadPosition >= mNextNotify)
+			lock (mWritten)
 			{
-				mNextNotify += mPeriod;
-				mListener.OnPeriodicNotification(this);
+				mWritten.AddRange(new ArraySegment<short>(audioData, offsetInShorts, n));
+				for (; mListener != null && mPeriod > 0 && mWritten.Count >= mNextNotify; mNextNotify += mPeriod) mPending++;
+				System.Threading.Monitor.Pulse(mWritten);
 			}
 			return n;
 		}
 		public void Flush() { }
 		public void Stop() => IsPlaying = false;
-		public void Release() { IsPlaying = false; IsReleased = true; }
+		public void Release() { IsPlaying = false; lock (mWritten) { IsReleased = true; System.Threading.Monitor.Pulse(mWritten); } }
 	}
 
 	public class MediaPlayer : Java.Lang.Object
