@@ -712,8 +712,6 @@ namespace SKeeperMama.Droid
 			}
 
 			mbIsRecording = false;
-			mPrevRecordCallback = mRecordCallback;
-			mRecordCallback = null;
 			Xamarin.Forms.Device.BeginInvokeOnMainThread (() =>
 			{ MainActivity.mActivity.Window.ClearFlags(WindowManagerFlags.KeepScreenOn); });
 
@@ -786,6 +784,9 @@ namespace SKeeperMama.Droid
 					}
 				}
 			}
+			// Kept until the receive thread has ended, so its end acknowledgement still reaches the callback.
+			mPrevRecordCallback = mRecordCallback;
+			mRecordCallback = null;
 		}
 
 		public bool StartPlay()
