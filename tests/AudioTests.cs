@@ -116,6 +116,9 @@ public class AudioTests : IDisposable
 		Connect(Host.Wav("link.wav", Host.Beats(75, 20)));
 		var before = Directory.GetFiles(mStorage);
 		mbRecordWaveAll = true;
+		var ring = new System.Collections.Generic.List<int>();	// commands to the ring, which its renderer may reset to 0
+		var ct = App.mMeasureView.mCircleTimer;
+		ct.PropertyChanged += (s, e) => { if (e.PropertyName == "mnStarted" && ct.mnStarted > 0) ring.Add(ct.mnStarted); };
 		Assert.Equal(0, App.mMeasureView.StartMeasure(300));
 		Assert.Equal(3, mAudio.StartRecord());
 		Until(() => mSpy.Has("cmd10"));
@@ -128,7 +131,7 @@ public class AudioTests : IDisposable
 		Assert.Equal(mSpy.Bpm.Last(), MeasureView.mnCurrBPM);
 		Assert.InRange(MeasureView.mnCurrBPM, 73, 77);
 		Assert.Equal(MeasureView.mnCurrBPM.ToString(), App.mMeasureView.mLblBPM.Text);
-		Assert.Equal(2, App.mMeasureView.mCircleTimer.mnStarted);
+		Assert.Equal(new[] { 1, 2 }, ring);
 		Assert.Equal(16000, mWaveIndex);
 
 		Assert.Matches("^SA+E$", Sent());

@@ -57,7 +57,10 @@ public class ViewsTests
 
 		ct.mnStarted = 2;
 		Thread.Sleep(300);
-		Assert.Equal(new[] { "DrawArc 270 0" }, Draw("DrawArc"));
+		var stopped = Draw("DrawArc").Single();
+		Assert.Contains(stopped, new[] { "DrawArc 270 0", "DrawArc 270 0.6" });	// a tick under way at the stop may still land
+		Thread.Sleep(300);
+		Assert.Equal(stopped, Draw("DrawArc").Single());
 		Assert.False(ctv.IsDirty);
 		ct.mnStarted = 3;
 		Assert.True(ctv.IsDirty);
