@@ -243,7 +243,6 @@ namespace Android.Content
 
 		public Intent PutExtra(string name, object value) { Extras.mValues[name] = value; return this; }
 		public int GetIntExtra(string name, int defaultValue) => Extras.mValues.TryGetValue(name, out var v) && v is int n ? n : defaultValue;
-		public string GetStringExtra(string name) => Extras.GetString(name);
 		public Java.Lang.Object GetParcelableExtra(string name) => Extras.Get(name) as Java.Lang.Object;
 		public Intent SetType(string type) { Type = type; return this; }
 		public Intent SetData(Android.Net.Uri data) { Data = data; return this; }

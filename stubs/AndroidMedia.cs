@@ -58,12 +58,9 @@ namespace Android.Media
 		private readonly Dictionary<Stream, int> mVolumes = new Dictionary<Stream, int>();
 
 		public int GetStreamMaxVolume(Stream stream) => 15;
-		public int GetStreamVolume(Stream stream) { lock (mVolumes) return mVolumes.TryGetValue(stream, out var v) ? v : 7; }
 		public void SetStreamVolume(Stream stream, int index, int flags) { lock (mVolumes) mVolumes[stream] = Math.Max(0, Math.Min(15, index)); }
 		public Mode Mode { get; set; }
 		public bool BluetoothScoOn { get; set; }
-		public bool SpeakerphoneOn { get; set; }
-		public bool IsBluetoothScoOn => BluetoothScoOn;
 
 		/// <summary>The SCO link comes up and the system says so to the app's receivers, as Android's sticky broadcast does.</summary>
 		public void StartBluetoothSco() => ScoState(1);
@@ -357,9 +354,7 @@ namespace Android.Media.Audiofx
 		private readonly short[] mLevels = new short[5];
 		public Equalizer(int priority, int audioSession) { }
 		public short[] GetBandLevelRange() => new short[] { -1500, 1500 };
-		public short NumberOfBands => (short)mLevels.Length;
 		public void SetBandLevel(short band, short level) => mLevels[band] = level;
-		public short GetBandLevel(short band) => mLevels[band];
 		public bool Enabled { get; private set; }
 		public int SetEnabled(bool enabled) { Enabled = enabled; return 0; }
 		public void Release() => Enabled = false;
@@ -368,7 +363,6 @@ namespace Android.Media.Audiofx
 	public class BassBoost : Java.Lang.Object
 	{
 		public BassBoost(int priority, int audioSession) { }
-		public short Strength { get; set; }
 		public void Release() { }
 	}
 }

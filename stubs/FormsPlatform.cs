@@ -162,7 +162,6 @@ namespace Xamarin.Forms.Platform.Android
 		public static IVisualElementRenderer GetRenderer(VisualElement element) => element != null && mRenderers.TryGetValue(element, out var r) ? r : null;
 
 		public Page Shown => mShown;
-		public IReadOnlyList<Page> Modals => mModals;
 
 		private void Show()
 		{

@@ -35,7 +35,6 @@ namespace XLabs.Ioc
 		private static IResolver mResolver;
 		public static bool IsSet => mResolver != null;
 		public static void SetResolver(IResolver resolver) => mResolver = resolver;
-		public static void ResetResolver() => mResolver = null;
 		public static T Resolve<T>() where T : class => mResolver?.Resolve<T>();
 	}
 }

@@ -145,6 +145,9 @@ public class ViewsTests
 			Assert.Equal(given.Select(r => r.logdate.Substring(5, 2).TrimStart('0')), Draw("DrawText").Select(t => t.Split(' ')[1]));
 			HistoryView.mnHistoryMode = 0;
 			Assert.Equal(10, Draw("DrawCircle").Count);
+			var png = System.IO.Path.Combine(Host.Root, "screen.png");
+			Platform.Current.SaveScreen(png);
+			Assert.Equal(Platform.Current.Screen.GetPixel(500, 300), SkiaSharp.SKBitmap.Decode(png).GetPixel(500, 300));
 		}
 		finally
 		{
