@@ -100,6 +100,11 @@ namespace SKeeperMama.Droid
 			return device != null && device.Name != null && device.Name.StartsWith(MOZART_NAME_PREFIX);
 		}
 
+		private static bool IsMozart(Intent intent)
+		{
+			return IsMozart(intent.GetParcelableExtra(BluetoothDevice.ExtraDevice) as BluetoothDevice);
+		}
+
 		public bool isMbMozartConnected()
 		{
 			return mbMozartConnected;
@@ -110,12 +115,11 @@ namespace SKeeperMama.Droid
 		/// </summary>
 		public bool ActionAclConnected(Intent intent)
 		{
-			var device = intent.GetParcelableExtra(BluetoothDevice.ExtraDevice) as BluetoothDevice;
-			if (!IsMozart(device))
+			if (!IsMozart(intent))
 			{
 				return false;
 			}
-			mMozartDevice = device;
+			mMozartDevice = (BluetoothDevice)intent.GetParcelableExtra(BluetoothDevice.ExtraDevice);
 			mbMozartConnected = true;
 			return true;
 		}
@@ -125,8 +129,7 @@ namespace SKeeperMama.Droid
 		/// </summary>
 		public bool ActionAclDisconnected(Intent intent)
 		{
-			var device = intent.GetParcelableExtra(BluetoothDevice.ExtraDevice) as BluetoothDevice;
-			if (!IsMozart(device))
+			if (!IsMozart(intent))
 			{
 				return false;
 			}

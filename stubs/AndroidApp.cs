@@ -1,7 +1,7 @@
-// Stand-in for the Android host as Mono.Android binds it (Android.App, Android.OS, Android.Content, Android.Widget,
-// Android.Util, Android.Net, Android.Provider, Android.Database, Android.Runtime): the activity life cycle as the
-// host drives it, intents and their answers, receivers and broadcasts, packages, content rows, storage folders.
-// AndroidHost is the device's part: a test or the example starts activities and plays the other apps through it.
+// Stand-in for the Android host as Mono.Android binds it (Android.OS, Android.Content, Android.Widget, Android.Util,
+// Android.Net, Android.Provider, Android.Database, Android.Runtime): intents, receivers and broadcasts, packages read
+// from the manifest, content rows, storage folders, toasts, the process. The activities and the device's part
+// (AndroidHost) are in AndroidHost.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,7 +38,7 @@ namespace Android.OS
 		public object Get(string key) => mValues.TryGetValue(key, out var v) ? v : null;
 	}
 
-	public enum BuildVersionCodes { Kitkat = 19, Lollipop = 21, M = 23, N = 24, O = 26, P = 28 }
+	public enum BuildVersionCodes { Kitkat = 19, M = 23 }
 
 	public static class Build
 	{
@@ -82,7 +82,6 @@ namespace Android.OS
 			mThread.Start();
 			return this;
 		}
-		public bool Join(int ms) => mThread == null || mThread.Join(ms);
 	}
 }
 
@@ -184,7 +183,7 @@ namespace Android.Content.Res
 namespace Android.Content
 {
 	[Flags]
-	public enum ActivityFlags { GrantReadUriPermission = 1, NewTask = 0x10000000 }
+	public enum ActivityFlags { GrantReadUriPermission = 1 }
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public class BroadcastReceiverAttribute : Attribute { }

@@ -9,7 +9,7 @@ using Android.Content;
 
 namespace Android.Bluetooth
 {
-	public enum ProfileType { Headset = 1, A2dp = 2 }
+	public enum ProfileType { Headset = 1 }
 
 	public interface IBluetoothProfile
 	{

@@ -21,8 +21,6 @@ namespace Android.Graphics
 	{
 		public float Left, Top, Right, Bottom;
 		public RectF(float left, float top, float right, float bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
-		public float Width() => Right - Left;
-		public float Height() => Bottom - Top;
 		internal SKRect ToSk() => new SKRect(Left, Top, Right, Bottom);
 	}
 
@@ -32,10 +30,8 @@ namespace Android.Graphics
 		public enum Align { Left, Center, Right }
 
 		internal readonly SKPaint mPaint = new SKPaint { IsAntialias = true, Color = SKColors.Black };
-		public Style CurrentStyle { get; private set; } = Style.Fill;
 		public void SetStyle(Style style)
 		{
-			CurrentStyle = style;
 			mPaint.Style = style == Style.Fill ? SKPaintStyle.Fill : style == Style.Stroke ? SKPaintStyle.Stroke : SKPaintStyle.StrokeAndFill;
 		}
 		public void SetARGB(int a, int r, int g, int b) => mPaint.Color = new SKColor((byte)r, (byte)g, (byte)b, (byte)a);

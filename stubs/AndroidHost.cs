@@ -54,11 +54,10 @@ namespace Android.App
 		public Android.Content.Res.Resources.Theme Theme { get; } = new Android.Content.Res.Resources.Theme();
 		public Android.Media.Stream VolumeControlStream { get; set; }
 		public bool IsFinishing { get; private set; }
-		public bool IsDestroyed { get; internal set; }
 
 		protected internal virtual void OnApplyThemeResource(Android.Content.Res.Resources.Theme theme, int resid, bool first) => theme.ApplyStyle(resid, true);
 		protected internal virtual void OnCreate(Bundle savedInstanceState) { }
-		protected internal virtual void OnDestroy() => IsDestroyed = true;
+		protected internal virtual void OnDestroy() { }
 		protected internal virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
 		public virtual void OnBackPressed() => Finish();
 		public virtual void Finish() => IsFinishing = true;

@@ -19,10 +19,9 @@ namespace Android.Views
 		public Color BackgroundColor { get; private set; }
 		/// <summary>Set by Invalidate and PostInvalidate, cleared when the view is drawn.</summary>
 		public bool IsDirty { get; private set; } = true;
-		public int InvalidateCount { get; private set; }
 
 		public void SetBackgroundColor(Color color) => BackgroundColor = color;
-		public void Invalidate() { IsDirty = true; InvalidateCount++; }
+		public void Invalidate() => IsDirty = true;
 		public void PostInvalidate() => Invalidate();
 
 		/// <summary>MeasureSpec sizes in exact mode: the size is the value itself.</summary>

@@ -80,8 +80,10 @@ namespace Xamarin.Forms
 			{
 				var r = Platform.Android.Platform.GetRenderer(view);
 				if (r == null) return new SizeRequest(Size.Zero);
-				double d = AndroidDevice.CurrentDevice.Display.Scale;
-				r.View.Measure((int)(widthConstraint * d), (int)(heightConstraint * d));
+				var screen = AndroidDevice.CurrentDevice.Display;
+				double d = screen.Scale;
+				// An unbounded side is measured at most to the screen's size.
+				r.View.Measure((int)(Math.Min(widthConstraint * d, screen.Width)), (int)(Math.Min(heightConstraint * d, screen.Height)));
 				return new SizeRequest(new Size(r.View.MeasuredWidth / d, r.View.MeasuredHeight / d));
 			}
 		}

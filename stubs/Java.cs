@@ -65,9 +65,6 @@ namespace Java.IO
 
 	public class File : Java.Lang.Object
 	{
-		/// <summary>Files asked to go when the VM exits; the host deletes them on exit.</summary>
-		public static readonly List<string> DeleteOnExitList = new List<string>();
-
 		public File(string path) { Path = path; }
 		public File(File dir, string name) { Path = System.IO.Path.Combine(dir.Path, name); }
 		public string Path { get; }
@@ -76,7 +73,7 @@ namespace Java.IO
 		public long Length() => System.IO.File.Exists(Path) ? new System.IO.FileInfo(Path).Length : 0;
 		public bool Delete() { bool b = System.IO.File.Exists(Path); if (b) System.IO.File.Delete(Path); return b; }
 		public bool Mkdirs() { System.IO.Directory.CreateDirectory(Path); return true; }
-		public void DeleteOnExit() { lock (DeleteOnExitList) DeleteOnExitList.Add(Path); }
+		public void DeleteOnExit() { var path = Path; AppDomain.CurrentDomain.ProcessExit += (s, e) => System.IO.File.Delete(path); }
 		public override string ToString() => Path;
 	}
 
