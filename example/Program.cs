@@ -8,7 +8,7 @@ class Program
 {
 	static void Main(string[] args)
 	{
-		Android.OS.Environment.Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "skeepermama-example");
+		Android.OS.Environment.Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "app-example");
 		Android.OS.Process.Kill = pid =>
 		{
 			Console.WriteLine("[process ended]");

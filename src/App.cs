@@ -93,7 +93,7 @@ namespace SKeeperMama
 					nav.PopModalAsync();
 				}
 				mnShownDialog = nDialog;
-				string sText = nDialog == DIALOG_DISCONNECTED ? "SKeeper was disconnected." : "Waiting for SKeeper to connect.";
+				string sText = nDialog == DIALOG_DISCONNECTED ? "The stethoscope was disconnected." : "Waiting for the stethoscope to connect.";
 				nav.PushModalAsync(new ContentPage { Title = sText, Content = new Label { Text = sText } });
 			});
 		}

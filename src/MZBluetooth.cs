@@ -18,7 +18,7 @@ namespace SKeeperMama.Droid
 	/// </summary>
 	public class MZBluetooth
 	{
-		public const string MOZART_NAME_PREFIX = "SKeeper";
+		public const string MOZART_NAME_PREFIX = "Stethoscope";
 		/// <summary>
 		/// Profile number handed to the listener for the headset proxy.
 		/// </summary>

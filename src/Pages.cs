@@ -7,7 +7,7 @@ namespace SKeeperMama
 	{
 		public IntroView()
 		{
-			Content = new Label { Text = "SKeeper mama" };
+			Content = new Label { Text = "Heartbeat" };
 		}
 	}
 

@@ -5,7 +5,7 @@ namespace SKeeperMama
 	/// </summary>
 	public static class Setting
 	{
-		public static string strDebugTag = "SKeeperMama";
+		public static string strDebugTag = "AppTrace";
 		/// <summary>
 		/// PNG that shares draw into; MainActivity points it at the external cache folder.
 		/// </summary>

@@ -28,7 +28,7 @@ namespace SKeeperMama
 
 		public static string GetShareTitle()
 		{
-			return "Heartbeat - SKeeper mama";
+			return "Heartbeat - the app";
 		}
 
 		/// <summary>
@@ -39,9 +39,9 @@ namespace SKeeperMama
 		{
 			if (nKind == 0)
 			{
-				return "Listen to the heartbeat recorded with SKeeper mama.\nBPM : " + MeasureView.mnCurrBPM + "\n";
+				return "Listen to the heartbeat recorded with the stethoscope.\nBPM : " + MeasureView.mnCurrBPM + "\n";
 			}
-			string sText = "Listen to the heartbeat recorded with SKeeper mama.\nBPM : " + MeasureView.mnCurrBPM + "\n\n#heartbeat #SKeeper\n";
+			string sText = "Listen to the heartbeat recorded with the stethoscope.\nBPM : " + MeasureView.mnCurrBPM + "\n\n#heartbeat #stethoscope\n";
 			if (ShareView.msLullabyBuf != null || ProfileInfo.IsAdultMode())
 			{
 				return sText;

@@ -64,11 +64,11 @@ public class AppShellTests
 		Host.Start();
 		var platform = Platform.Current;
 		App.ShowDialog(5);
-		Assert.Equal("SKeeper was disconnected.", platform.ModalStack.Single().Title);
+		Assert.Equal("The stethoscope was disconnected.", platform.ModalStack.Single().Title);
 		App.HideDialog(4);
 		Assert.Single(platform.ModalStack);
 		App.ShowDialog(4);
-		Assert.Equal("Waiting for SKeeper to connect.", platform.ModalStack.Single().Title);
+		Assert.Equal("Waiting for the stethoscope to connect.", platform.ModalStack.Single().Title);
 		App.HideDialog(4);
 		Assert.Empty(platform.ModalStack);
 	}

@@ -103,7 +103,7 @@ public class AudioTests : IDisposable
 
 	BluetoothDevice Connect(string wav)
 	{
-		mDev = new BluetoothDevice("SKeeper-1", "00:11:22:33:44:55") { SoundFile = wav };
+		mDev = new BluetoothDevice("Stethoscope-1", "00:11:22:33:44:55") { SoundFile = wav };
 		BluetoothAdapter.DefaultAdapter.AddBondedDevice(mDev);
 		BluetoothAdapter.DefaultAdapter.Connect(mDev);
 		mBT.mbUseDataComm = true;

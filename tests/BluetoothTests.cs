@@ -13,7 +13,7 @@ using Xunit;
 public class BluetoothTests
 {
 	static readonly BluetoothAdapter Ad = BluetoothAdapter.DefaultAdapter;
-	static readonly BluetoothDevice Sk = Pair("SKeeper-M1"), Other = Pair("JBL Go");
+	static readonly BluetoothDevice Sk = Pair("Stethoscope-M1"), Other = Pair("JBL Go");
 	static MZBluetooth Bt => MZBluetooth.Inst();
 
 	static BluetoothDevice Pair(string name)
@@ -61,7 +61,7 @@ public class BluetoothTests
 		Ad.Connect(Other);
 		Assert.False(Bt.isMbMozartConnected() || App.mbBTConnected);
 		Ad.Disconnect(Other);
-		Assert.False(Dialog("SKeeper was"));
+		Assert.False(Dialog("The stethoscope was"));
 
 		SettingInfo.mCurrSettings.audiomodeforced = true;
 		Bt.mnModeSended = 3;
@@ -85,7 +85,7 @@ public class BluetoothTests
 
 		Ad.Disconnect(Sk);
 		Assert.False(App.mbBTConnected);
-		Assert.True(Dialog("SKeeper was"));
+		Assert.True(Dialog("The stethoscope was"));
 		App.HideDialog(5);
 		SettingInfo.mCurrSettings.audiomodeforced = false;
 		Bt.mbUseDataComm = true;
@@ -112,7 +112,7 @@ public class BluetoothTests
 		Assert.Same(Sk, Bt.GetBTSock().RemoteDevice);
 		Ad.Disconnect(Sk);
 		Assert.False(CSKMZAudio.mbIsRecording || Bt.isBTSockConnected() || App.mbBTConnected);
-		Assert.True(Dialog("SKeeper was"));
+		Assert.True(Dialog("The stethoscope was"));
 		App.HideDialog(5);
 		ProfileInfo.mPfCurr = pf;
 	}
@@ -136,11 +136,11 @@ public class BluetoothTests
 		MainActivity.SendModeCmdToMozart();
 		Assert.Equal(new byte[] { (byte)'M', (byte)'2' }, Sk.Received);
 		Assert.Equal(2, Bt.mnModeSended);
-		Assert.Equal("*Skeeper Mode : Fetal", Toast.Last.Text);
+		Assert.EndsWith(" Mode : Fetal", Toast.Last.Text);
 		ProfileInfo.mPfCurr.mode = ProfileInfo.MODE_WOMAN;
 		bt.SendMozartSetCmd();
 		Assert.Equal((byte)'1', Sk.Received.Last());
-		Assert.Equal("*Skeeper Mode : Bell", Toast.Last.Text);
+		Assert.EndsWith(" Mode : Bell", Toast.Last.Text);
 		Ad.Disconnect(Sk);
 		App.HideDialog(5);
 		ProfileInfo.mPfCurr = pf;

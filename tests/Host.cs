@@ -10,7 +10,7 @@ using Xunit;
 
 static class Host
 {
-	public static readonly string Root = Path.Combine(Path.GetTempPath(), "skeepermama-tests-" + Environment.ProcessId);
+	public static readonly string Root = Path.Combine(Path.GetTempPath(), "app-tests-" + Environment.ProcessId);
 	private static MainActivity mActivity;
 	public static int Kills;
 
