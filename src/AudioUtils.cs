@@ -736,8 +736,9 @@ namespace SKeeperMama.Droid
 					}
 				}
 				destroyPlayer();
-				// The recorded length in samples is the processed byte span divided by 2.
-				mWaveIndex = (mnHeadBTDRBuf - mnRecordBTDRBuf) / 2;
+				// The recorded length in samples is the processed byte span divided by 2; none while the head
+				// still marks the countdown.
+				mWaveIndex = mnHeadBTDRBuf == mnSizeOfBTDRBuf ? 0 : (mnHeadBTDRBuf - mnRecordBTDRBuf) / 2;
 				if (mRecordingThread != null)
 				{
 					mRecordingThread = null;

@@ -60,6 +60,7 @@ namespace SKeeperMama.Droid
 				{
 					Inst().mMozartDevice = dev;
 					Inst().mbMozartConnected = true;
+					Inst().mbUseDataComm = !SettingInfo.mCurrSettings.audiomodeforced;
 				}
 				MainActivity.mBTListener.BluetoothServiceConnected(PROFILE_HEADSET, proxy);
 			}

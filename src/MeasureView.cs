@@ -72,6 +72,8 @@ namespace SKeeperMama
 			if (nCmd == 4)
 			{
 				App.ShowDialog(App.DIALOG_WAIT_MOZART);
+				// The refused start ends its thread without ending the measure: it is ended here, as the retry does.
+				SKMZAudio.StopRecord();
 			}
 			Device.BeginInvokeOnMainThread(() => { mLblState.Text = "command " + nCmd; });
 		}

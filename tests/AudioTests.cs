@@ -99,6 +99,8 @@ public class AudioTests : IDisposable
 		return b;
 	}
 
+	static bool Waiting() => Xamarin.Forms.Platform.Android.Platform.Current.ModalStack.Any(p => p.Title.StartsWith("Waiting"));
+
 	string Sent() => new string(mDev.Received.Select(b => (char)b).ToArray());
 
 	BluetoothDevice Connect(string wav)
@@ -113,7 +115,14 @@ public class AudioTests : IDisposable
 	[Fact]
 	public void DataLinkRecordsMeasureTimeWithHandshakesAndPlaysConvertedAudio()
 	{
+		mBT.mbUseDataComm = true;	// refused with no stethoscope: the measure ends, the next one runs
+		Assert.Equal(0, App.mMeasureView.StartMeasure(300));
+		Until(() => mSpy.Has("cmd41") && mRecordCallback == null);
+		Assert.Equal(new[] { "cmd41", "stop" }, mSpy.Calls);
+		Assert.True(Waiting());
+		mSpy.Calls.Clear();
 		Connect(Host.Wav("link.wav", Host.Beats(75, 20)));
+		Assert.False(Waiting());
 		var before = Directory.GetFiles(mStorage);
 		mbRecordWaveAll = true;
 		var ring = new System.Collections.Generic.List<int>();	// commands to the ring, which its renderer may reset to 0
@@ -253,12 +262,14 @@ public class AudioTests : IDisposable
 
 		ProfileInfo.mPfCurr = new ProfileInfo { mode = ProfileInfo.MODE_FETAL };
 		MeasureView.mnCurrBPM = 0;
-		setData(Java.Nio.ShortBuffer.Wrap(Host.Beats(140, 10)), 2, false);
+		var rnd = new Random(3);	// beats every 25 blocks over low noise
+		setData(Java.Nio.ShortBuffer.Wrap(Host.Beats(150, 8).Select(s => (short)(s + rnd.Next(-20, 21))).ToArray()), 2, false);
 		marks = mabHeartBeatOn.Where(v => v != 0).ToArray();
-		Assert.All(marks.Skip(2), v => Assert.InRange((uint)v >> 24, 138u, 142u));
+		Assert.All(marks.Skip(2), v => Assert.InRange((uint)v >> 24, 148u, 152u));
 		Assert.All(marks, v => Assert.Equal(0, (v >> 16) & 0xFF));
-		Assert.InRange(MeasureView.mnCurrBPM, 138, 142);
-		Assert.InRange(mAudio.GetHBValues(3, 0), 138, 142);
+		Assert.InRange(MeasureView.mnCurrBPM, 148, 152);
+		Assert.InRange(mAudio.GetHBValues(3, 0), 148, 152);
+		Assert.All(Enumerable.Range(0, 20), k => Assert.True(mWaveFormGraphBuffer.Skip(25 * k).Take(5).Max(v => Math.Abs(v)) > 20 && mWaveFormGraphBuffer[25 * k + 12] == 0));
 		Assert.Equal(0, mAudio.GetHBValues(2, 0));
 	}
 

@@ -40,8 +40,12 @@ public class BluetoothTests
 		Assert.Equal(2, MainActivity.mnBluetoothPowerOn);
 		Ad.Connect(Sk);
 		App.mbBTConnected = false;
+		SettingInfo.mCurrSettings.audiomodeforced = true;
 		Bt.initBluetooth(act, true);
 		Assert.True(App.mbBTConnected);
+		Assert.False(Bt.mbUseDataComm);
+		SettingInfo.mCurrSettings.audiomodeforced = false;
+		Bt.mbUseDataComm = true;
 		Ad.Disconnect(Sk);
 		Assert.False(App.mbBTConnected);
 		App.HideDialog(5);
@@ -113,6 +117,13 @@ public class BluetoothTests
 		Ad.Disconnect(Sk);
 		Assert.False(CSKMZAudio.mbIsRecording || Bt.isBTSockConnected() || App.mbBTConnected);
 		Assert.True(Dialog("The stethoscope was"));
+		Assert.Equal(0, CSKMZAudio.mWaveIndex);	// dropped in the countdown: nothing recorded
+
+		Ad.Connect(Sk);	// dropped after the countdown: what was processed stays
+		App.mMeasureView.StartMeasure(100);
+		for (int i = 0; i < 500 && CSKMZAudio.mGraphIndex < 20; i++) System.Threading.Thread.Sleep(10);
+		Ad.Disconnect(Sk);
+		Assert.InRange(CSKMZAudio.mWaveIndex, 20 * 128, 2000 * 128);
 		App.HideDialog(5);
 		ProfileInfo.mPfCurr = pf;
 	}

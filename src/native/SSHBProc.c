@@ -3,11 +3,12 @@
  *
  * Bound from C# by BTSoundProc. Input is 16-bit mono audio at 8000 Hz, fed in
  * blocks of 128 samples (16 ms). Each block is band-pass filtered (a high-pass
- * and a low-pass biquad in series), handed back as floats (full scale ~ 1.0),
- * and scanned for heartbeats: a smoothed envelope of the filtered signal is
- * compared with an adaptive threshold between the tracked noise floor and the
- * recent peak level, with a refractory time after each beat. Rates come from
- * the median of the recent beat intervals.
+ * and a low-pass biquad in series), handed back as floats (16-bit full scale
+ * = 1.0 for heart sounds, 20.0 for the fainter fetal ones), and scanned for
+ * heartbeats: a smoothed envelope of the filtered signal is compared with an
+ * adaptive threshold between the tracked noise floor and the recent peak
+ * level, with a refractory time after each beat. Rates come from the median
+ * of the recent beat intervals.
  *
  * All state is static: the C# side uses one instance from one thread at a time.
  *
@@ -31,15 +32,18 @@ typedef struct {
     double hp, lp;          /* band-pass corners, Hz */
     int    min_bpm;         /* longer intervals are pauses, not used for the rate */
     int    max_bpm;         /* refractory time = one interval at this rate */
+    double out;             /* 16-bit full scale in the block handed back: AudioUtils
+                               reads a fetal block 20x larger (noise band +-2, graph
+                               x20) than a heart block (+-0.1, x100) */
 } Mode;
 
 static const Mode g_modes[2] = {
     /* Fetal heart sounds sit a little higher than the maternal ones, and the
        maternal rumble below 30 Hz is the main disturbance: 30-150 Hz.
        Fetal rates are ~110-160 BPM; accepted 100-220. */
-    { 30.0, 150.0, 100, 220 },
+    { 30.0, 150.0, 100, 220, 20.0 },
     /* Adult S1/S2 energy is mostly 20-200 Hz. Accepted 40-210 BPM. */
-    { 20.0, 200.0,  40, 210 },
+    { 20.0, 200.0,  40, 210,  1.0 },
 };
 
 typedef struct { double b0, b1, b2, a1, a2; } Coef;
@@ -189,8 +193,8 @@ EXPORT void SetInputGainDefault(int bUseDataComm)
         SetInputGain(2.0f, 4.0f);
 }
 
-/* Filters one 128-sample block into afValues (input gain applied, 16-bit full
-   scale = 1.0), runs the beat detector over it and returns the beat count
+/* Filters one 128-sample block into afValues (input gain applied, on the
+   mode's output scale), runs the beat detector over it and returns the beat count
    since BTReset. The headset flag does not change the result. */
 EXPORT int ApplyBiquadGetHB(const short *sBuf, float *afValues, int bHeadsetPluged)
 {
@@ -216,7 +220,7 @@ EXPORT int ApplyBiquadGetHB(const short *sBuf, float *afValues, int bHeadsetPlug
 
     for (int i = 0; i < BLOCK; i++, g_pos++) {
         double y = bandpass(g_dHB, sBuf[i] * gain);
-        afValues[i] = (float)y;
+        afValues[i] = (float)(y * g_modes[g_mode].out);
         sum += y * y;
         g_env += a * (fabs(y) - g_env);
         if (g_env > bmax) bmax = g_env;
@@ -251,11 +255,12 @@ EXPORT int ApplyBiquadGetHB(const short *sBuf, float *afValues, int bHeadsetPlug
     return g_count;
 }
 
-/* Headset output: back to 16-bit, clipped to the short range. */
+/* Headset output: back to 16-bit from the mode's output scale, clipped to the
+   short range. */
 EXPORT void ApplyBiquadPost(const float *afValues, short *sOutput)
 {
     for (int i = 0; i < BLOCK; i++)
-        sOutput[i] = to_short(afValues[i] * 32768.0);
+        sOutput[i] = to_short(afValues[i] * 32768.0 / g_modes[g_mode].out);
 }
 
 /* The same band-pass over cSamples raw samples, at unity gain and with its own
