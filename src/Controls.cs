@@ -37,15 +37,15 @@ namespace SKeeperMama
 		public int bpm;
 		public int regul1;		// regularity
 		public float leveldb;
-		public int condition;		// PSI << 8 for a day's result, PSI for a month's
+		public int condition;		// PSI << 8 for a day's result, PSI (below 256) for a month's
 		public string logdate;		// "yyyy/MM/dd"
 
 		/// <summary>
-		/// 0-4 by PSI, in steps of 20.
+		/// 0-4 by PSI, in steps of 20, from a day's or a month's condition.
 		/// </summary>
 		public int GetPSIIndex()
 		{
-			int nPSI = condition / 256;
+			int nPSI = condition < 256 ? condition : condition / 256;
 			if (nPSI < 0)
 			{
 				return 0;

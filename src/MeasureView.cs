@@ -31,6 +31,7 @@ namespace SKeeperMama
 			mLblBPM = new Label { Text = "--" };
 			mLblState = new Label { Text = "" };
 			Content = new StackLayout { Children = { mCircleTimer, mLblBPM, mLblState } };
+			BackgroundColor = Color.Black;	// the ring is white
 
 			mAudio = DependencyService.Get<ISKMZAudio>();
 			mAudio.InitAudio(this, this);

@@ -151,6 +151,9 @@ namespace Android.App
 			var activity = new T();
 			var theme = (string)Manifest.Descendants("activity").Select(e => e.Attribute(a + "theme")).FirstOrDefault(t => t != null)
 				?? (string)Manifest.Descendants("application").First().Attribute(a + "theme");
+			// The app's files folder, which SpecialFolder.Personal names on Android: under the storage root, created.
+			System.Environment.SetEnvironmentVariable("HOME", System.IO.Path.Combine(Android.OS.Environment.Root, "files"));
+			System.IO.Directory.CreateDirectory(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolderOption.DoNotVerify));
 			activity.OnApplyThemeResource(activity.Theme, ResourceId(typeof(T), theme), true);
 			activity.OnCreate(null);
 			return activity;

@@ -69,7 +69,10 @@ namespace Android.Widget
 			set
 			{
 				int max = ChildCount > 0 ? Math.Max(0, GetChildAt(0).MeasuredWidth - MeasuredWidth) : 0;
-				mScrollX = Math.Max(0, Math.Min(value, max));
+				int nScrollX = Math.Max(0, Math.Min(value, max));
+				if (nScrollX != mScrollX)
+					Invalidate();	// as Android redraws a scrolled view
+				mScrollX = nScrollX;
 			}
 		}
 		/// <summary>Measured again, the scroll stays within the child's width, as Android's layout keeps it.</summary>

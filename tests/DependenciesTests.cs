@@ -40,36 +40,29 @@ public class DependenciesTests
 	[Fact]
 	public void DatabasesOpenBackUpAndRestore()
 	{
-		var home = Environment.GetEnvironmentVariable("HOME");
-		Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Host.Root, "home")).FullName);
-		try
-		{
-			// the personal folder exists on a device, as the app's files folder
-			var personal = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify)).FullName;
-			var db = Get<ISQLite>();
-			var conn = db.GetConnection();
-			conn.Execute("create table t (n int)");
-			conn.Execute("insert into t values (1)");
-			db.GetMAIConnection().Dispose();
-			Assert.StartsWith(Host.Root, personal);
-			Assert.True(File.Exists(Path.Combine(personal, "SKeeperMama.db")) && File.Exists(Path.Combine(personal, "SKeeperMAI.db")));
+		var db = Get<ISQLite>();
+		var personal = Environment.GetFolderPath(Environment.SpecialFolder.Personal);	// the app's files folder
+		var conn = db.GetConnection();
+		conn.Execute("create table t (n int)");
+		conn.Execute("insert into t values (1)");
+		db.GetMAIConnection().Dispose();
+		Assert.StartsWith(Host.Root, personal);
+		Assert.True(File.Exists(Path.Combine(personal, "SKeeperMama.db")) && File.Exists(Path.Combine(personal, "SKeeperMAI.db")));
 
-			db.RestoreDatabase();
-			Assert.Equal("No database file to restore", Toast);
-			db.BackupDatabase();
-			Assert.Equal("Backup OK", Toast);
-			var backup = Assert.Single(Directory.GetFiles(Sd, "SKeeperMama*.db"));
-			Assert.Matches(@"/SKeeperMama_\d{8}_\d{6}\.db$", backup);
+		db.RestoreDatabase();
+		Assert.Equal("No database file to restore", Toast);
+		db.BackupDatabase();
+		Assert.Equal("Backup OK", Toast);
+		var backup = Assert.Single(Directory.GetFiles(Sd, "SKeeperMama*.db"));
+		Assert.Matches(@"/SKeeperMama_\d{8}_\d{6}\.db$", backup);
 
-			conn.Execute("insert into t values (2)");
-			conn.Dispose();
-			File.Move(backup, Path.Combine(Sd, "SKeeperMama.db"));
-			db.RestoreDatabase();
-			Assert.Equal("Restore OK, Restart app", Toast);
-			using (var c = db.GetConnection())
-				Assert.Equal(1, c.ExecuteScalar<int>("select count(*) from t"));
-		}
-		finally { Environment.SetEnvironmentVariable("HOME", home); }
+		conn.Execute("insert into t values (2)");
+		conn.Dispose();
+		File.Move(backup, Path.Combine(Sd, "SKeeperMama.db"));
+		db.RestoreDatabase();
+		Assert.Equal("Restore OK, Restart app", Toast);
+		using (var c = db.GetConnection())
+			Assert.Equal(1, c.ExecuteScalar<int>("select count(*) from t"));
 	}
 
 	[Fact]

@@ -54,6 +54,7 @@ public class ViewsTests
 		Thread.Sleep(700);
 		var sweep = float.Parse(Draw("DrawArc").Single().Substring(12), CultureInfo.InvariantCulture);
 		Assert.InRange(sweep, 0.5f, 4.3f);	// 0.6 degrees a tick of 100 ms: at most 7 ticks in 700 ms
+		Assert.InRange(Enumerable.Range(0, 60).Count(y => Pixel(541, y).Red > 200), 1, 20);	// the white ring shows on the page
 
 		ct.mnStarted = 2;
 		Thread.Sleep(300);
@@ -120,6 +121,9 @@ public class ViewsTests
 			graph.SetResults(list, false);
 			var texts = Draw("DrawText");
 			var scroll = (HorizontalScrollView)gv.Parent;
+			Assert.True(scroll.IsDirty);	// scrolled to the newest while drawn: drawn again, as once scrolled it stays
+			Draw("DrawText");
+			Assert.False(scroll.IsDirty);
 			Assert.Equal((1080 + 4 * 150, 600), (gv.MeasuredWidth, gv.MeasuredHeight));
 			Assert.Equal(600, scroll.ScrollX);
 			Assert.Equal(given, list);
@@ -142,6 +146,9 @@ public class ViewsTests
 			points = Draw("DrawCircle");
 			Assert.Equal((1080, 0), (gv.MeasuredWidth, scroll.ScrollX));
 			Assert.Equal(new[] { "174.8 501", "349.5 380.6", "524.3 260.1", "699 139.7", "873.8 19.3" }, points.Select(p => string.Join(" ", p.Split(' ')[1..3])));
+			// PSI 0, 25, 50, 75 and 100 take levels 0 to 4 (a dot's upper left, off the line over it)
+			Assert.Equal(Enumerable.Range(0, 5).Select(k => (TriGuageView.manColorR[k], TriGuageView.manColorG[k], TriGuageView.manColorB[k])),
+				points.Select(p => p.Split(' ')).Select(p => Pixel(float.Parse(p[1], CultureInfo.InvariantCulture) - 4, float.Parse(p[2], CultureInfo.InvariantCulture) - 4)).Select(c => ((int)c.Red, (int)c.Green, (int)c.Blue)));
 			Assert.Equal(given.Select(r => r.logdate.Substring(5, 2).TrimStart('0')), Draw("DrawText").Select(t => t.Split(' ')[1]));
 			HistoryView.mnHistoryMode = 0;
 			Assert.Equal(10, Draw("DrawCircle").Count);
