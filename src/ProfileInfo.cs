@@ -17,7 +17,6 @@ namespace SKeeperMama
 		/// </summary>
 		public static readonly int[] manBPMAgeBox = { 100, 90, 80, 72, 70, 68, 66 };
 
-		public string name = "";
 		public int mode = MODE_MAN;
 		public int mcGetGain = 0;		// recordings left whose level still sets the gain
 		public float mfGainComp = 1.0f;	// gain found for this profile

@@ -99,8 +99,6 @@ public class AudioTests : IDisposable
 		return b;
 	}
 
-	static bool Waiting() => Xamarin.Forms.Platform.Android.Platform.Current.ModalStack.Any(p => p.Title.StartsWith("Waiting"));
-
 	string Sent() => new string(mDev.Received.Select(b => (char)b).ToArray());
 
 	BluetoothDevice Connect(string wav)
@@ -119,10 +117,10 @@ public class AudioTests : IDisposable
 		Assert.Equal(0, App.mMeasureView.StartMeasure(300));
 		Until(() => mSpy.Has("cmd41") && mRecordCallback == null);
 		Assert.Equal(new[] { "cmd41", "stop" }, mSpy.Calls);
-		Assert.True(Waiting());
+		Assert.True(Host.Dialog("Waiting"));
 		mSpy.Calls.Clear();
 		Connect(Host.Wav("link.wav", Host.Beats(75, 20)));
-		Assert.False(Waiting());
+		Assert.False(Host.Dialog("Waiting"));
 		var before = Directory.GetFiles(mStorage);
 		mbRecordWaveAll = true;
 		var ring = new System.Collections.Generic.List<int>();	// commands to the ring, which its renderer may reset to 0

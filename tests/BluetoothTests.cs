@@ -25,7 +25,6 @@ public class BluetoothTests
 
 	static BroadcastReceiver Receiver => (BroadcastReceiver)typeof(MainActivity).GetField("mHeadsetPlugReceiver", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 	static void Send(Intent i) => Android.App.Application.Context.SendBroadcast(i);
-	static bool Dialog(string s) => Xamarin.Forms.Platform.Android.Platform.Current.ModalStack.Any(p => p.Title.StartsWith(s));
 
 	[Fact]
 	public void InitBluetoothProxyReachesListener()
@@ -65,14 +64,14 @@ public class BluetoothTests
 		Ad.Connect(Other);
 		Assert.False(Bt.isMbMozartConnected() || App.mbBTConnected);
 		Ad.Disconnect(Other);
-		Assert.False(Dialog("The stethoscope was"));
+		Assert.False(Host.Dialog("The stethoscope was"));
 
 		SettingInfo.mCurrSettings.audiomodeforced = true;
 		Bt.mnModeSended = 3;
 		App.ShowDialog(4);
 		Ad.Connect(Sk);
 		Assert.True(Bt.isMbMozartConnected() && App.mbBTConnected);
-		Assert.False(Bt.mbUseDataComm || Dialog("Waiting"));
+		Assert.False(Bt.mbUseDataComm || Host.Dialog("Waiting"));
 		Assert.Equal(-1, Bt.mnModeSended);
 
 		CSKMZAudio.mbIsRecording = true;
@@ -89,7 +88,7 @@ public class BluetoothTests
 
 		Ad.Disconnect(Sk);
 		Assert.False(App.mbBTConnected);
-		Assert.True(Dialog("The stethoscope was"));
+		Assert.True(Host.Dialog("The stethoscope was"));
 		App.HideDialog(5);
 		SettingInfo.mCurrSettings.audiomodeforced = false;
 		Bt.mbUseDataComm = true;
@@ -116,7 +115,7 @@ public class BluetoothTests
 		Assert.Same(Sk, Bt.GetBTSock().RemoteDevice);
 		Ad.Disconnect(Sk);
 		Assert.False(CSKMZAudio.mbIsRecording || Bt.isBTSockConnected() || App.mbBTConnected);
-		Assert.True(Dialog("The stethoscope was"));
+		Assert.True(Host.Dialog("The stethoscope was"));
 		Assert.Equal(0, CSKMZAudio.mWaveIndex);	// dropped in the countdown: nothing recorded
 
 		Ad.Connect(Sk);	// dropped after the countdown: what was processed stays

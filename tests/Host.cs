@@ -2,6 +2,7 @@
 // and WAV files made from sound the test describes.
 using System;
 using System.IO;
+using System.Linq;
 using Android.App;
 using SKeeperMama.Droid;
 using Xunit;
@@ -24,6 +25,9 @@ static class Host
 		}
 		return mActivity;
 	}
+
+	/// <summary>A dialog whose title starts with s is shown.</summary>
+	public static bool Dialog(string s) => Xamarin.Forms.Platform.Android.Platform.Current.ModalStack.Any(p => p.Title.StartsWith(s));
 
 	/// <summary>Heart-like beats: short decaying 50 Hz bursts at bpm, amplitude peak, for seconds, 8000 Hz mono.</summary>
 	public static short[] Beats(int bpm, double seconds, double peak = 8000)
