@@ -77,8 +77,8 @@ namespace SKeeperMama.Droid
                 string szBackupname = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath + "/SKeeperMama" + strCurTime + ".db";
                 // mDbPath is only set by GetConnection, so a connection must have been opened
                 // before a backup.
-                Stream sIn = new FileStream(mDbPath, FileMode.Open);
-                Stream sOut = new FileStream(szBackupname, FileMode.Create);
+                using Stream sIn = new FileStream(mDbPath, FileMode.Open);
+                using Stream sOut = new FileStream(szBackupname, FileMode.Create);
 
                 byte[] buffer = new byte[4096];
                 int length;
@@ -92,6 +92,7 @@ namespace SKeeperMama.Droid
             }
             catch (IOException ex)
             {
+                Android.Widget.Toast.MakeText(MainActivity.mActivity, "Backup failed", Android.Widget.ToastLength.Short).Show();
             }
         }
 
@@ -102,7 +103,7 @@ namespace SKeeperMama.Droid
                 // Restore always reads the fixed name SKeeperMama.db, not the timestamped backup
                 // names, so a backup must be renamed before it can be restored.
                 string szRestorefile = Android.OS.Environment.ExternalStorageDirectory.AbsolutePath + "/SKeeperMama.db";
-                Stream sIn = new FileStream(szRestorefile, FileMode.Open);
+                using Stream sIn = new FileStream(szRestorefile, FileMode.Open);
                 if (null == sIn)
                 {
                     Android.Widget.Toast.MakeText(MainActivity.mActivity, "No database file to restore", Android.Widget.ToastLength.Short).Show();
@@ -110,7 +111,7 @@ namespace SKeeperMama.Droid
                 }
                 // FileMode.Create truncates the live database file before copying over it; the app
                 // has to restart to pick up the restored data.
-                Stream sOut = new FileStream(mDbPath, FileMode.Create);
+                using Stream sOut = new FileStream(mDbPath, FileMode.Create);
 
                 byte[] buffer = new byte[4096];
                 int length = 0;
@@ -424,8 +425,11 @@ namespace SKeeperMama.Droid
             {
                 mLullabyPlayer.SetDataSource(msLulFile.AbsolutePath);
             }
-            catch (IOException ex)
+            catch (Java.IO.IOException ex)
             {
+                mLullabyPlayer.Release();
+                mLullabyPlayer = null;
+                return;
             }
             mLullabyPlayer.Prepare();
             mLullabyPlayer.Start();
@@ -541,6 +545,7 @@ namespace SKeeperMama.Droid
             }
             if (decoder == null)
             {
+                extractor.Release();
                 return null;
             }
             decoder.Start();
@@ -552,27 +557,32 @@ namespace SKeeperMama.Droid
             using (MemoryStream msMusicData = new MemoryStream())
             {
                 // Each pass feeds one compressed sample and then polls output with a zero timeout;
-                // the loop ends as soon as the extractor has no more samples, so output is only
-                // collected while input remains.
+                // once the extractor has no more samples, end of stream is queued and the loop
+                // waits for the frames still in the decoder, up to the one that ends the stream.
+                bool bInputDone = false;
                 while (true)
                 {
-                    int inputBufIndex = decoder.DequeueInputBuffer(-1);
+                    int inputBufIndex = bInputDone ? -1 : decoder.DequeueInputBuffer(-1);
                     if (inputBufIndex >= 0)
                     {
                         var buffer = inputBuffers[inputBufIndex];
                         var sampleSize = extractor.ReadSampleData(buffer, 0);
                         if (sampleSize < 0)
                         {
-                            break;
+                            decoder.QueueInputBuffer(inputBufIndex, 0, 0, 0, MediaCodecBufferFlags.EndOfStream);
+                            bInputDone = true;
                         }
-                        decoder.QueueInputBuffer(inputBufIndex, 0, sampleSize, 0, 0);
-                        extractor.Advance();
+                        else
+                        {
+                            decoder.QueueInputBuffer(inputBufIndex, 0, sampleSize, 0, 0);
+                            extractor.Advance();
+                        }
                     }
-                    else
+                    else if (!bInputDone)
                     {
                         break;
                     }
-                    int decoderStatus = decoder.DequeueOutputBuffer(info, 0);
+                    int decoderStatus = decoder.DequeueOutputBuffer(info, bInputDone ? 10000 : 0);
                     // The decoder's output size can exceed the 5000-byte scratch array, so it
                     // grows to the largest frame seen.
                     if (info.Size > bTemp.Length)
@@ -586,6 +596,10 @@ namespace SKeeperMama.Droid
                         buffer.Clear();
                         msMusicData.Write(bTemp, 0, info.Size);
                         decoder.ReleaseOutputBuffer(decoderStatus, false);
+                        if ((info.Flags & MediaCodecBufferFlags.EndOfStream) != 0)
+                        {
+                            break;
+                        }
                     }
                 }
                 decoder.Stop();
@@ -819,6 +833,7 @@ namespace SKeeperMama.Droid
             }
             if (i == maiSampleFreqAAC.Length)
             {
+                encoder.Release();
                 return null;
             }
             // addADTStoPacket reads these fields, so they must be set before any output frame is
@@ -827,6 +842,7 @@ namespace SKeeperMama.Droid
             mAACChannel = nChannel;
             int lenInByte = nSamples * 2;
             int indexRead = 0;
+            bool bOutputDone = lenInByte <= 0;
             byte[] bRet = null;
             using (MemoryStream ms = new MemoryStream())
             {
@@ -837,12 +853,12 @@ namespace SKeeperMama.Droid
                 while (true)
                 {
                     int rest = lenInByte - indexRead;
-                    if (rest <= 0)
+                    if (rest <= 0 && bOutputDone)
                     {
                         break;
                     }
                     byte[] bSrc = new byte[8192];
-                    int encInIndex = encoder.DequeueInputBuffer(-1);
+                    int encInIndex = rest > 0 ? encoder.DequeueInputBuffer(-1) : -1;
                     if (encInIndex >= 0)
                     {
                         var inBuf = encInputBuffer[encInIndex];
@@ -857,13 +873,15 @@ namespace SKeeperMama.Droid
                         indexRead += sizeToCopy;
                         // The last chunk carries EndOfStream so the encoder can flush its
                         // remaining frames; the output loop polls with a zero timeout and drains
-                        // whatever is ready after each input.
+                        // whatever is ready after each input, and once all input is in, it waits
+                        // for the flushed frames up to the one that ends the stream.
                         encoder.QueueInputBuffer(encInIndex, 0, sizeToCopy,
                             0, (indexRead < lenInByte) ? 0 : MediaCodecBufferFlags.EndOfStream);
                     }
-                    int encOutIndex = encoder.DequeueOutputBuffer(info, 0);
+                    int encOutIndex = encoder.DequeueOutputBuffer(info, rest > 0 ? 0 : 10000);
                     while (encOutIndex >= 0)
                     {
+                        bOutputDone = (info.Flags & MediaCodecBufferFlags.EndOfStream) != 0;
                         var buf = encOutBuffer[encOutIndex];
 
                         buf.Position(info.Offset);
@@ -889,12 +907,12 @@ namespace SKeeperMama.Droid
                         }
                         buf.Get(bTemp, adtsLen, info.Size);
                         buf.Clear();
-                        if (adtsLen > 0)
+                        if (adtsLen > 0 && info.Size > 0)
                         {
                             ms.Write(bTemp, 0, bTemp.Length);
                         }
                         encoder.ReleaseOutputBuffer(encOutIndex, false);
-                        encOutIndex = encoder.DequeueOutputBuffer(info, 0);
+                        encOutIndex = encoder.DequeueOutputBuffer(info, rest > 0 ? 0 : 10000);
                     }
                 }
                 encoder.Stop();

@@ -215,6 +215,7 @@ namespace Android.Media
 			IsPlaying = true;
 		}
 		public void Stop() => IsPlaying = false;
+		public void Release() => IsPlaying = IsPrepared = false;
 	}
 
 	public class MediaFormat : Java.Lang.Object
@@ -231,7 +232,8 @@ namespace Android.Media
 	[Flags] public enum MediaCodecBufferFlags { None = 0, KeyFrame = 1, CodecConfig = 2, EndOfStream = 4 }
 
 	/// <summary>A pass-through codec: each queued input comes out as one output frame of the same bytes; an encoder
-	/// first gives a 2-byte codec-config buffer, as Android's AAC encoder does.</summary>
+	/// first gives a 2-byte codec-config buffer, as Android's AAC encoder does. A frame takes time, as on a device: a
+	/// poll that does not wait gets only the frames of inputs queued before the latest one.</summary>
 	public class MediaCodec : Java.Lang.Object
 	{
 		public const int InfoTryAgainLater = -1;
@@ -250,7 +252,7 @@ namespace Android.Media
 		private readonly ByteBuffer[] mOutput = Enumerable.Range(0, BufferCount).Select(_ => ByteBuffer.Allocate(InputCapacity)).ToArray();
 		private readonly bool[] mOutputBusy = new bool[BufferCount];
 		private readonly Queue<(byte[] Data, long Time, MediaCodecBufferFlags Flags)> mPending = new Queue<(byte[], long, MediaCodecBufferFlags)>();
-		private int mNextInput;
+		private int mNextInput, mReady;
 		private bool mStarted;
 		private MediaFormat mFormat;
 
@@ -283,6 +285,7 @@ namespace Android.Media
 		public void QueueInputBuffer(int index, int offset, int size, long presentationTimeUs, MediaCodecBufferFlags flags)
 		{
 			var data = new byte[size];
+			mReady = mPending.Count;
 			mInput[index].Position(offset);
 			mInput[index].Get(data, 0, size);
 			mPending.Enqueue((data, presentationTimeUs, flags));
@@ -290,7 +293,8 @@ namespace Android.Media
 		public int DequeueOutputBuffer(BufferInfo info, long timeoutUs)
 		{
 			int slot = Array.IndexOf(mOutputBusy, false);
-			if (mPending.Count == 0 || slot < 0) return InfoTryAgainLater;
+			if (mPending.Count == 0 || slot < 0 || (timeoutUs == 0 && mReady == 0)) return InfoTryAgainLater;
+			mReady = Math.Max(0, mReady - 1);
 			var (data, time, flags) = mPending.Dequeue();
 			mOutputBusy[slot] = true;
 			mOutput[slot].Clear();
