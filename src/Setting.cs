@@ -18,6 +18,11 @@ namespace SKeeperMama
 		/// Host that takes the shared sound and its page under hbsounds/; tests point it at 127.0.0.1.
 		/// </summary>
 		public static string msFTPHost = "www.share-host.example";
+		/// <summary>
+		/// The share host's account.
+		/// </summary>
+		public static string msFTPUser = "FTP_USER";
+		public static string msFTPPassword = "FTP_PASSWORD";
 	}
 }
 

@@ -62,8 +62,9 @@ namespace SKeeperMama.Droid
 
 			Intent sendIntent = new Intent(Intent.ActionSend);
 			sendIntent.PutExtra("sms_body", share_message);
+			sendIntent.PutExtra(Intent.ExtraText, share_message);
 
-			sendIntent.SetType("image/png");
+			sendIntent.SetType("text/plain");
 			MainActivity.mActivity.StartActivity(sendIntent);
 
 			if (pfCompleted != null)
@@ -255,7 +256,7 @@ namespace SKeeperMama.Droid
 
 		/// <summary>
 		/// Blocks the caller until the worker thread signals. Returns the http link to the uploaded
-		/// HTML page, or null when offline or when the upload throws.
+		/// HTML page, or null when offline or when encoding or the upload throws.
 		/// </summary>
 		private string UploadFileWithFTP()
 		{
@@ -267,31 +268,33 @@ namespace SKeeperMama.Droid
 			string sHTMLFileName = null;
 			(new Java.Lang.Thread((Java.Lang.IRunnable)new Java.Lang.Runnable(() =>
 			{
-				byte[] buf;
-				if (ShareView.msLullabyBuf == null)
-				{
-					// Recorded audio is encoded to MP3 at 8000 Hz mono unless a lullaby buffer is
-					// already set.
-					buf = Xamarin.Forms.DependencyService.Get<IAudioPicker>().EncodeMP3Buffer(CSKMZAudio.mConvertedBuffer, 8000, CSKMZAudio.mWaveIndex, 1);
-				}
-				else
-				{
-					buf = ShareView.msLullabyBuf;
-				}
-
-				Util.SetFileTimeTick();
-				var sFilePath = Util.GetShareSoundLink(0);
-				sHTMLFileName = Util.GetShareSoundLink(1);
-				var sHTMLText = Util.GetHTMLText();
-
-				var ftp = new FtpClient();
-				ftp.Credentials = new NetworkCredential("FTP_USER", "FTP_PASSWORD");
-				ftp.Host = Setting.msFTPHost;
-				ftp.ConnectTimeout = 5000;
-
-				byte[] bufHTml = Encoding.UTF8.GetBytes(sHTMLText);
+				// Everything up to the upload can throw too; any failure gives null and still releases the caller.
 				try
 				{
+					byte[] buf;
+					if (ShareView.msLullabyBuf == null)
+					{
+						// Recorded audio is encoded to MP3 at 8000 Hz mono unless a lullaby buffer is
+						// already set.
+						buf = Xamarin.Forms.DependencyService.Get<IAudioPicker>().EncodeMP3Buffer(CSKMZAudio.mConvertedBuffer, 8000, CSKMZAudio.mWaveIndex, 1);
+					}
+					else
+					{
+						buf = ShareView.msLullabyBuf;
+					}
+
+					Util.SetFileTimeTick();
+					var sFilePath = Util.GetShareSoundLink(0);
+					sHTMLFileName = Util.GetShareSoundLink(1);
+					var sHTMLText = Util.GetHTMLText();
+
+					// Disposed when the upload ends, whether it succeeds or throws.
+					using var ftp = new FtpClient();
+					ftp.Credentials = new NetworkCredential(Setting.msFTPUser, Setting.msFTPPassword);
+					ftp.Host = Setting.msFTPHost;
+					ftp.ConnectTimeout = 5000;
+
+					byte[] bufHTml = Encoding.UTF8.GetBytes(sHTMLText);
 					// The HTML page is written first, then the sound file it links to.
 					using (Stream fileStream = ftp.OpenWrite("hbsounds/" + sHTMLFileName))
 					{
@@ -303,7 +306,6 @@ namespace SKeeperMama.Droid
 						fileStream.Write(buf, 0, buf.Length);
 						fileStream.Close();
 					}
-					ftp.Dispose();
 					sHTMLFileName = Util.GetShareSoundLink(1, true);
 				}
 				catch (System.Exception)
