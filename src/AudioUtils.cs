@@ -160,9 +160,9 @@ namespace SKeeperMama.Droid
 						float fHR = BTSoundProc.getHR (0);
 						int nHR = (int)(fHR + 0.5f);
 						float fFHR = BTSoundProc.getHR (1);
-						// The fetal rate is taken modulo 200 so it fits in the 8 bits above bit
+						// The fetal rate is capped at 255 so it fits in the 8 bits above bit
 						// 24.
-						fFHR %= 200;
+						fFHR = Math.Min (fFHR, 255f);
 						int nFHR = (int)(fFHR + 0.5f);
 						mabHeartBeatOn [nLastBPPoint + 1] |= nHR << 16;
 						mabHeartBeatOn [nLastBPPoint + 1] |= nFHR << 24;
@@ -252,7 +252,7 @@ namespace SKeeperMama.Droid
 			FileOutputStream fos = null;
 			try {
 				System.IO.Stream bis = null, bos = null;
-				int i, nCount = 0, nRetry = 100, nCurrent = 0;
+				int i, nCount = 0, nRetry = 100, nCurrent = 0, nSaved = 0;
 				// Start handshake: send 'S' and expect 'T'. There is at most one retry, after 500
 				// ms.
 				for (i = 0; i < 2; i++) {
@@ -284,7 +284,9 @@ namespace SKeeperMama.Droid
 						}
 						break;
 					}
-					mRecordCallback.onCommand (3, 0);               // notify to retry
+					if (mRecordCallback != null) {
+						mRecordCallback.onCommand (3, 0);               // notify to retry
+					}
 					bis.Close ();
 					bos.Close ();
 					MZBluetooth.Inst ().StopBluetoothRecord ();
@@ -353,21 +355,17 @@ namespace SKeeperMama.Droid
 					if (mnTailBTDRBuf > (FFT_SAMPLES * 2 * 2 * 4)) {
 						mnHeadBTDRBuf = mnTailBTDRBuf - FFT_SAMPLES * 2 * 2 * 4;
 						mnRecordBTDRBuf = mnTailBTDRBuf - FFT_SAMPLES * 2 * 2 * 4;
-						if (fos != null) {
-							fos.Write (mBTDataRevBuf, mnRecordBTDRBuf, FFT_SAMPLES * 2 * 2 * 4);
-						}
 					} else {
 						mnRecordBTDRBuf = mnTailBTDRBuf;
 						mnHeadBTDRBuf = mnTailBTDRBuf;
 					}
+					nSaved = WriteBTDataToWave (fos, mnRecordBTDRBuf);
 					mWaveIndex = 0;
 					mnTailWI = 0;
 					while (mbIsRecording) {
 						nCurrent = bis.Read (mBTDataRevBuf, mnTailBTDRBuf, 240);
-						if (fos != null) {
-							fos.Write (mBTDataRevBuf, mnTailBTDRBuf, nCurrent);
-						}
 						mnTailBTDRBuf += nCurrent;
+						nSaved = WriteBTDataToWave (fos, nSaved);
 						if (mnTailBTDRBuf > nBackUp) {
 							bos.Write (mBTDataRevBuf, 0, 1);                 // send "ACK" to indicate stream reads
 							nBackUp += 16000;
@@ -428,10 +426,14 @@ namespace SKeeperMama.Droid
 					bis.Flush();
 					bis.Close();
 					bos.Close();
-					MZBluetooth.Inst().StopBluetoothRecord();
 				}
+				MZBluetooth.Inst().StopBluetoothRecord();
 			} catch (IOException e) {
 				e.PrintStackTrace ();
+			} catch (System.IO.IOException e) {
+				// The socket's streams report a dropped link as System.IO.IOException; closing the socket closes them.
+				Log.Error ("DalteVan", "writeBTData() " + e.ToString ());
+				MZBluetooth.Inst ().StopBluetoothRecord ();
 			} catch (Java.Lang.InterruptedException e) {
 				e.PrintStackTrace ();
 			}
@@ -448,6 +450,24 @@ namespace SKeeperMama.Droid
 					fos.Close();
 				} catch (IOException e) { e.PrintStackTrace(); }
 			}
+		}
+
+		/// <summary>
+		/// Writes the received samples from nFrom up to the tail to the WAV file, if there is one, little-endian as WAV
+		/// requires (they arrive big-endian). Only whole samples are written; returns where the next write starts.
+		/// </summary>
+		private static int WriteBTDataToWave (FileOutputStream fos, int nFrom)
+		{
+			int nLen = (mnTailBTDRBuf - nFrom) & ~1;
+			if (fos != null) {
+				byte[] bytes = new byte[nLen];
+				for (int i = 0; i < nLen; i += 2) {
+					bytes [i] = mBTDataRevBuf [nFrom + i + 1];
+					bytes [i + 1] = mBTDataRevBuf [nFrom + i];
+				}
+				fos.Write (bytes, 0, nLen);
+			}
+			return nFrom + nLen;
 		}
 
 		/// <summary>
@@ -609,7 +629,7 @@ namespace SKeeperMama.Droid
 					mfMaxRMS *= 0.9f;
 				}
 				if (mGraphIndex == 312) {
-					if (mfMaxRMS < 2.0) {
+					if (0 < mfMaxRMS && mfMaxRMS < 2.0) {
 						float f = 2.0f / mfMaxRMS;
 						mfLevelComp *= f;
 					} else if (mfMaxRMS > 3.8) {
@@ -753,6 +773,13 @@ namespace SKeeperMama.Droid
 				}
 				if (mnAudioSource == AUDIO_SOURCE_BLUETOOTH_AD)
 					MZBluetooth.Inst().StopBluetoothRecord();
+				// The playing thread ends on its own now that recording is off and releases the player itself; it is
+				// waited for so the player is not released under its write.
+				if (mPlayingThread != null)
+				{
+					mPlayingThread.Join();
+					mPlayingThread = null;
+				}
 				destroyPlayer();
 
 				BTSoundProc.ApplyBiquadRawAudioMode(mConvertedBuffer, mConvertedBuffer, mWIForWave);
@@ -773,7 +800,6 @@ namespace SKeeperMama.Droid
 							bytes[1] = (byte)((mRBForWave[i] & 0xff00) >> 8);
 							fos.Write(bytes, 0, 2);
 						}
-						fos.Close();
 					}
 					catch (FileNotFoundException e)
 					{
@@ -782,6 +808,11 @@ namespace SKeeperMama.Droid
 					catch (IOException e)
 					{
 						e.PrintStackTrace();
+					}
+					finally
+					{
+						if (fos != null)
+							fos.Close();
 					}
 				}
 			}
@@ -869,7 +900,7 @@ namespace SKeeperMama.Droid
 				// After sorting, index 88 of 94 is roughly the 94th percentile level. This ignores
 				// a few spikes.
 				Array.Sort(afLastValues);
-				mbSaveCandLevel = true;
+				mbSaveCandLevel = false;
 				if (mcRMS > COUNT_FOR_RMS_X_SEC) {
 					if (afLastValues[88] > 0) {
 						if (GetUSBDataComm()) {
@@ -1012,11 +1043,13 @@ namespace SKeeperMama.Droid
 
 			if (!bRecord || MZBluetooth.Inst().mbUseDataComm) {
 			    getEqualizer (player.AudioSessionId);
-				short[] bands = mEqualizer.GetBandLevelRange ();
-				mEqualizer.SetBandLevel ((short)0, bands [bands.Length - 1]);
-				mEqualizer.SetBandLevel ((short)1, bands [bands.Length - 1]);
-				mEqualizer.SetBandLevel ((short)2, (short)0);
-				mEqualizer.SetEnabled (true);
+				if (mEqualizer != null) {		// none on a device without the effect: played as it is
+					short[] bands = mEqualizer.GetBandLevelRange ();
+					mEqualizer.SetBandLevel ((short)0, bands [bands.Length - 1]);
+					mEqualizer.SetBandLevel ((short)1, bands [bands.Length - 1]);
+					mEqualizer.SetBandLevel ((short)2, (short)0);
+					mEqualizer.SetEnabled (true);
+				}
 			}
 
 			if (bRecord) {
@@ -1047,7 +1080,7 @@ namespace SKeeperMama.Droid
 					if (player != null) {
 						short[] nTemp = new short[FFT_SAMPLES];
 						for (int i = 0; i < FFT_SAMPLES; i++) {
-							nTemp [i] = (short)(mRawBuffer [mnPlayedIndex + i] * 8); // speaker volume
+							nTemp [i] = (short)Math.Clamp (mRawBuffer [mnPlayedIndex + i] * 8, short.MinValue, short.MaxValue); // speaker volume
 						}
 						player.Write (nTemp, 0, FFT_SAMPLES);
 					}

@@ -240,7 +240,7 @@ namespace SKeeperMama.Droid
 				mnModeSended = nMode;
 				return true;
 			}
-			catch (Java.IO.IOException)
+			catch (System.IO.IOException)
 			{
 				return false;
 			}

@@ -197,10 +197,15 @@ namespace Android.Bluetooth
 			public override long Length => throw new NotSupportedException();
 			public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 			public override void Flush() { }
-			public override int Read(byte[] buffer, int offset, int count) => mSocket.Read(buffer, offset, count);
+			// As Mono.Android's stream wrappers do, a failure of the Java stream comes out as System.IO.IOException.
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				try { return mSocket.Read(buffer, offset, count); }
+				catch (Java.IO.IOException e) { throw new System.IO.IOException(e.Message, e); }
+			}
 			public override void Write(byte[] buffer, int offset, int count)
 			{
-				if (!mSocket.IsConnected) throw new Java.IO.IOException("socket closed");
+				if (!mSocket.IsConnected) throw new System.IO.IOException("socket closed");
 				for (int i = 0; i < count; i++) mSocket.Received(buffer[offset + i]);
 			}
 			public override long Seek(long offset, System.IO.SeekOrigin origin) => throw new NotSupportedException();

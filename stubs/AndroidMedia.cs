@@ -356,7 +356,9 @@ namespace Android.Media.Audiofx
 	public class Equalizer : Java.Lang.Object
 	{
 		private readonly short[] mLevels = new short[5];
-		public Equalizer(int priority, int audioSession) { }
+		/// <summary>Set by the host for a device without the effect: making one throws, as there.</summary>
+		public static bool Unsupported;
+		public Equalizer(int priority, int audioSession) { if (Unsupported) throw new Java.Lang.UnsupportedOperationException("effect library not loaded"); }
 		public short[] GetBandLevelRange() => new short[] { -1500, 1500 };
 		public void SetBandLevel(short band, short level) => mLevels[band] = level;
 		public bool Enabled { get; private set; }

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Android.Bluetooth;
 using Android.Media;
+using Android.Media.Audiofx;
 using SKeeperMama;
 using SKeeperMama.Droid;
 using SKMZ;
@@ -119,7 +120,8 @@ public class AudioTests : IDisposable
 		Assert.Equal(new[] { "cmd41", "stop" }, mSpy.Calls);
 		Assert.True(Host.Dialog("Waiting"));
 		mSpy.Calls.Clear();
-		Connect(Host.Wav("link.wav", Host.Beats(75, 20)));
+		var src = Host.Beats(75, 20);
+		Connect(Host.Wav("link.wav", src));
 		Assert.False(Host.Dialog("Waiting"));
 		var before = Directory.GetFiles(mStorage);
 		mbRecordWaveAll = true;
@@ -146,7 +148,11 @@ public class AudioTests : IDisposable
 		var played = AudioTrack.Last.Written();	// the loudest block went out whole
 		var loud = Enumerable.Range(0, 116).Select(i => mConvertedBuffer.Skip(i * 128).Take(128).ToArray()).OrderBy(k => k.Min()).First();
 		Assert.Contains(Enumerable.Range(0, played.Length - 127), i => played.Skip(i).Take(128).SequenceEqual(loud));
-		Assert.InRange(SavedWave(before, "BD").Length, 44 + 2 * 16000, 44 + 2 * 40000);
+		var bd = SavedWave(before, "BD");
+		Assert.InRange(bd.Length, 44 + 2 * 16000, 44 + 2 * 40000);
+		var got = new short[(bd.Length - 44) / 2];	// the stethoscope's stream, little-endian
+		Buffer.BlockCopy(bd, 44, got, 0, got.Length * 2);
+		Assert.Contains(Enumerable.Range(0, 100000), i => src.Skip(i).Take(got.Length).SequenceEqual(got));
 		Assert.Equal(STATE_NONE, getState());
 	}
 
@@ -158,6 +164,10 @@ public class AudioTests : IDisposable
 		Until(() => mbRecordTerminated && mRecordCallback == null);
 		Assert.Equal(new[] { "cmd30", "cmd30", "stop" }, mSpy.Calls);
 		Assert.Equal("SS", Sent());
+		mRecordCallback = mPrevRecordCallback = null;	// and with no callback
+		Assert.Equal(0, mAudio.StartRecord());
+		Until(() => mbRecordTerminated && !mbIsRecording);
+		Assert.Equal("SSSS", Sent());
 	}
 
 	[Fact]
@@ -183,7 +193,7 @@ public class AudioTests : IDisposable
 		int at = Enumerable.Range(0, mic.Length / 128 - 125).Select(i => i * 128).First(i => mic.Skip(i).Take(16000).SequenceEqual(raw));
 		Assert.True(mRMSGraphBuffer.Take(125).All(v => v > 0) && mRMSGraphBuffer.Skip(125).Take(500).All(v => v == 0) && mWaveFormGraphBuffer.Take(125).Any(v => v != 0));
 		Assert.Equal(Android.Media.Stream.VoiceCall, AudioTrack.Last.StreamType);	// played live, x8
-		Assert.Equal(raw.Take(8000).Select(s => (short)(s * 8)), AudioTrack.Last.Written().Take(8000));
+		Assert.Equal(raw.Take(8000).Select(s => (short)Math.Clamp(s * 8, -32768, 32767)), AudioTrack.Last.Written().Take(8000));
 
 		Assert.Equal(at + 16000, mWIForWave);
 		var b = SavedWave(before, "1.000", mWIForWave);
@@ -214,7 +224,9 @@ public class AudioTests : IDisposable
 		Assert.True(pos.Length > 100 && pos.All(p => p % 256 == 0 && p <= 32000) && pos.Zip(pos.Skip(1)).All(p => p.First <= p.Second));
 
 		mSpy.Calls.Clear();
+		Equalizer.Unsupported = true;	// a device without the effect plays all the same
 		mAudio.StartPlay();
+		Equalizer.Unsupported = false;
 		Until(() => AudioTrack.Last.Written().Length > 0);
 		mAudio.StopPlay();
 		Until(() => mSpy.Has("astop"), 1000);
@@ -291,6 +303,7 @@ public class AudioTests : IDisposable
 		Assert.Equal(50.2f / 50, mAudio.SetCompLevel(), 4);
 		Levels.Feed(200);
 		Assert.Equal(0.45f, mAudio.SetCompLevel());
+		Assert.False(mbSaveCandLevel);
 		Levels.Feed(15);
 		Assert.Equal(3.0f, mAudio.SetCompLevel());
 		Levels.Feed(10);	// ratio 5: retry
@@ -306,5 +319,8 @@ public class AudioTests : IDisposable
 		mBT.mbUseDataComm = false;	// input: 2200 / level
 		Levels.Feed(1000);
 		Assert.Equal(2.2f, mAudio.SetCompLevel(), 4);
+		S.autogain = 2;	// silence in seconds 2 to 5 leaves the gain as it is
+		mAudio.SetRawBuffer(new short[48000], 0, false);
+		Assert.Equal(2.2f, mfLevelComp, 4);
 	}
 }

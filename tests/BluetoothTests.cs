@@ -123,6 +123,7 @@ public class BluetoothTests
 		for (int i = 0; i < 500 && CSKMZAudio.mGraphIndex < 20; i++) System.Threading.Thread.Sleep(10);
 		Ad.Disconnect(Sk);
 		Assert.InRange(CSKMZAudio.mWaveIndex, 20 * 128, 2000 * 128);
+		Assert.True(AudioUtils.mbRecordTerminated && !Bt.isBTSockConnected());
 		App.HideDialog(5);
 		ProfileInfo.mPfCurr = pf;
 	}
