@@ -90,12 +90,11 @@ namespace SKeeperMama.Droid
 	/// </summary>
 	public class CircleTimerRenderer : ViewRenderer<CircleTimer, CircleTimerView>
 	{
-		// Static like mCTV: each renderer made for the control takes its commands, and one timer runs at a time.
-		private static System.Timers.Timer mTimer;
+		private System.Timers.Timer mTimer;
 		/// <summary>
-		/// Static, so the timer always drives the most recently created view.
+		/// This renderer's own view: the timer of each control drives that control's view.
 		/// </summary>
-		private static CircleTimerView mCTV = null;
+		private CircleTimerView mCTV = null;
 
 		public CircleTimerRenderer()
 		{
@@ -152,6 +151,11 @@ namespace SKeeperMama.Droid
 
 				ctrl.PropertyChanged += (sender, ea) =>
 				{
+					// A control shown again has a new renderer, which takes its commands from then on.
+					if (Platform.GetRenderer(ctrl) != this)
+					{
+						return;
+					}
 					if (ctrl.mnStarted == 1)
 					{
 						ctrl.mnStarted = 0;
@@ -171,6 +175,18 @@ namespace SKeeperMama.Droid
 
 				SetNativeControl(mCTV);
 			}
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			// A renderer that is done with stops its timer.
+			if (disposing && mTimer != null)
+			{
+				mTimer.Stop();
+				mTimer.Dispose();
+				mTimer = null;
+			}
+			base.Dispose(disposing);
 		}
 	}
 }

@@ -79,7 +79,7 @@ namespace Android.Graphics
 			return true;
 		}
 		public void Recycle() { }
-		public override void Dispose() => mBitmap.Dispose();
+		protected override void Dispose(bool disposing) => mBitmap.Dispose();
 	}
 
 	public static class BitmapFactory
@@ -151,6 +151,6 @@ namespace Android.Graphics
 				mCanvas.DrawLine(pts[i], pts[i + 1], pts[i + 2], pts[i + 3], paint.mPaint);
 			Drawn.Add("DrawLines " + pts.Length / 4);
 		}
-		public override void Dispose() => mCanvas.Dispose();
+		protected override void Dispose(bool disposing) => mCanvas.Dispose();
 	}
 }

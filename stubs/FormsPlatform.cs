@@ -192,8 +192,9 @@ namespace Xamarin.Forms.Platform.Android
 
 		private static void CreateRenderers(Element element)
 		{
-			// A page shown again gets new renderers, as on Android. Each element is backed by a native view there (the
-			// default one where none is exported), which Forms needs before it lays an element's children out.
+			// A page shown again gets new renderers, as on Android, and the ones they replace are disposed. Each element
+			// is backed by a native view there (the default one where none is exported), which Forms needs before it lays
+			// an element's children out.
 			if (element is VisualElement ve)
 			{
 				ve.IsPlatformEnabled = true;
@@ -201,6 +202,7 @@ namespace Xamarin.Forms.Platform.Android
 				if (handler != null && typeof(IVisualElementRenderer).IsAssignableFrom(handler))
 				{
 					var r = (IVisualElementRenderer)Activator.CreateInstance(handler);
+					if (mRenderers.TryGetValue(ve, out var old)) old.View.Dispose();
 					mRenderers.AddOrUpdate(ve, r);
 					r.SetElement(ve);
 				}

@@ -8,7 +8,8 @@ namespace Java.Lang
 {
 	public class Object : IDisposable
 	{
-		public virtual void Dispose() { }
+		public void Dispose() => Dispose(true);
+		protected virtual void Dispose(bool disposing) { }
 	}
 
 	public class Throwable : System.Exception
@@ -96,7 +97,7 @@ namespace Java.IO
 		public void Write(byte[] buffer, int offset, int count) => mStream.Write(buffer, offset, count);
 		public void Flush() => mStream.Flush();
 		public void Close() => mStream.Dispose();
-		public override void Dispose() => mStream.Dispose();
+		protected override void Dispose(bool disposing) => mStream.Dispose();
 		public Java.Nio.Channels.FileChannel Channel => new Java.Nio.Channels.FileChannel(mStream);
 	}
 }

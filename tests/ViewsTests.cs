@@ -55,6 +55,12 @@ public class ViewsTests
 		var sweep = float.Parse(Draw("DrawArc").Single().Substring(12), CultureInfo.InvariantCulture);
 		Assert.InRange(sweep, 0.5f, 4.3f);	// 0.6 degrees a tick of 100 ms: at most 7 ticks in 700 ms
 		Assert.InRange(Enumerable.Range(0, 60).Count(y => Pixel(541, y).Red > 200), 1, 20);	// the white ring shows on the page
+		int ms = ctv.mnElapsedTimeInMs;	// the ring counts on; a heartbeat circle made meanwhile keeps its arc
+		ShowOnBlack(new CircleTimer { mnStarted = 15000, WidthRequest = 250, HeightRequest = 250 });
+		SpinWait.SpinUntil(() => ctv.mnElapsedTimeInMs > ms + 100, 3000);
+		Assert.Equal(new[] { "DrawArc 270 90" }, Draw("DrawArc"));
+		App.Go(typeof(MeasureView));
+		ctv = (CircleTimerView)Native(ct);
 
 		ct.mnStarted = 2;
 		Thread.Sleep(300);
