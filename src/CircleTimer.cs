@@ -182,9 +182,7 @@ namespace SKeeperMama.Droid
 			// A renderer that is done with stops its timer.
 			if (disposing && mTimer != null)
 			{
-				mTimer.Stop();
-				mTimer.Dispose();
-				mTimer = null;
+				EndTimer();
 			}
 			base.Dispose(disposing);
 		}

@@ -86,8 +86,6 @@ namespace SKeeperMama.Droid
                 {
                     sOut.Write(buffer, 0, length);
                 }
-                sIn.Dispose();
-                sOut.Dispose();
                 Android.Widget.Toast.MakeText(MainActivity.mActivity, "Backup OK", Android.Widget.ToastLength.Short).Show();
             }
             catch (IOException ex)
@@ -119,10 +117,6 @@ namespace SKeeperMama.Droid
                 {
                     sOut.Write(buffer, 0, length);
                 }
-                sIn.Close();
-                sOut.Close();
-                sIn.Dispose();
-                sOut.Dispose();
                 Android.Widget.Toast.MakeText(MainActivity.mActivity, "Restore OK, Restart app", Android.Widget.ToastLength.Short).Show();
             }
             catch (FileNotFoundException ex)
