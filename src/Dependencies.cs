@@ -445,7 +445,7 @@ namespace SKeeperMama.Droid
             }
         }
         private const int AAC_PROFILE = 2;   // AAC LC
-        private int mAACFreqIdex = 4;
+        private int mAACFreqIndex = 4;
         private int mAACChannel = 2;
         /// <summary>
         /// Writes a 7-byte ADTS header, without CRC, in front of one raw AAC frame so the
@@ -457,7 +457,7 @@ namespace SKeeperMama.Droid
             // The header always declares LC, matching AAC_PROFILE used when configuring the
             // encoder.
             int profile = 2;
-            int freqIdx = mAACFreqIdex;
+            int freqIdx = mAACFreqIndex;
             int chanCfg = mAACChannel;
 
             // 0xFF 0xF1 is the 12-bit sync word followed by MPEG-4, layer 0 and "protection
@@ -608,26 +608,26 @@ namespace SKeeperMama.Droid
                 // PCM, silence of another iSampleRateOut * 4 shorts, then five trailer values.
                 // Adding iSampleRateOut * 16 bytes makes room for both silent blocks; for 44100 Hz
                 // that is 705600 bytes.
-                int nLenthPCM = msMusicData.ToArray().Length;
-                nLenthPCM = nLenthPCM + iSampleRateOut * 2 * 8;
+                int nLengthPCM = msMusicData.ToArray().Length;
+                nLengthPCM = nLengthPCM + iSampleRateOut * 2 * 8;
                 // nPCMSample counts the padded length in shorts, both silent blocks included, not
                 // only the decoded samples.
-                int nPCMSample = nLenthPCM / 2;
+                int nPCMSample = nLengthPCM / 2;
                 // The extra 10 bytes give the five trailer shorts after the padded PCM.
-                shortData = new short[(nLenthPCM + 10) / 2];
+                shortData = new short[(nLengthPCM + 10) / 2];
 
                 // The destination offset is in bytes, so iSampleRateOut * 8 bytes is
                 // iSampleRateOut * 4 shorts of leading zeros.
                 System.Buffer.BlockCopy(msMusicData.ToArray(), 0, shortData, iSampleRateOut * 8, msMusicData.ToArray().Length);
-                nLenthPCM = nLenthPCM / 2;
+                nLengthPCM = nLengthPCM / 2;
                 // Values above 32767 cannot fit in one short, so the rate and the sample count are
                 // stored as quotient and remainder of 32768; 44100 becomes 1 and 11332. The last
                 // slot is the channel count.
-                shortData[nLenthPCM] = (short)(iSampleRateOut / 32768);
-                shortData[nLenthPCM + 1] = (short)(iSampleRateOut % 32768);
-                shortData[nLenthPCM + 2] = (short)(nPCMSample / 32768);
-                shortData[nLenthPCM + 3] = (short)(nPCMSample % 32768);
-                shortData[nLenthPCM + 4] = (short)iChannelsOut;
+                shortData[nLengthPCM] = (short)(iSampleRateOut / 32768);
+                shortData[nLengthPCM + 1] = (short)(iSampleRateOut % 32768);
+                shortData[nLengthPCM + 2] = (short)(nPCMSample / 32768);
+                shortData[nLengthPCM + 3] = (short)(nPCMSample % 32768);
+                shortData[nLengthPCM + 4] = (short)iChannelsOut;
             }
             return shortData;
         }
@@ -832,7 +832,7 @@ namespace SKeeperMama.Droid
             }
             // addADTStoPacket reads these fields, so they must be set before any output frame is
             // written.
-            mAACFreqIdex = i;
+            mAACFreqIndex = i;
             mAACChannel = nChannel;
             int lenInByte = nSamples * 2;
             int indexRead = 0;

@@ -142,7 +142,7 @@ namespace SKeeperMama.Droid
 			float fY = (nBPMReg + mpGraphCtrl.mnBPMAdded) * mnGraphHeightPixel * 0.007874016f;
 			return mnGraphHeightPixel - fY;
 		}
-		private float GetYPixelLebel(float fDecb)
+		private float GetYPixelLevel(float fDecb)
 		{
 			// The constant is 1/93.5: -90 dB sits on the baseline and about 3.5 dB at the top.
 			float fY = (90 + fDecb) * mnGraphHeightPixel * 0.010695187f;
@@ -227,7 +227,7 @@ namespace SKeeperMama.Droid
 						}
 						else
 						{
-							cy = GetYPixelLebel(inInfo.leveldb);
+							cy = GetYPixelLevel(inInfo.leveldb);
 						}
 						canvas.DrawCircle(cx, cy, 10 * mfWRatio, mPntRegDecb);
 
@@ -316,7 +316,7 @@ namespace SKeeperMama.Droid
 						}
 						else
 						{
-							cy = GetYPixelLebel(inInfo.leveldb);
+							cy = GetYPixelLevel(inInfo.leveldb);
 						}
 						canvas.DrawCircle(cx, cy, 18 * mfWRatio, mPntRegDecb);
 
@@ -368,7 +368,7 @@ namespace SKeeperMama.Droid
 					}
 					else
 					{
-						cy = GetYPixelLebel(mpGraphCtrl.mListResult[i].leveldb);
+						cy = GetYPixelLevel(mpGraphCtrl.mListResult[i].leveldb);
 					}
 					canvas.DrawCircle(cx, cy, 22 * mfWRatio, mPntRegDecb);
 				}
@@ -406,14 +406,14 @@ namespace SKeeperMama.Droid
 				var strToday = dtNow.ToString(iuu, dfi);
 				strToday = strToday.Substring(0, 10);
 
-				var hrList = mpGraphCtrl.mListResult[mcResults - 1];
-				if (hrList.logdate.CompareTo(strToday) == 0)
+				var hrLast = mpGraphCtrl.mListResult[mcResults - 1];
+				if (hrLast.logdate.CompareTo(strToday) == 0)
 				{
 					canvas.DrawText("Today", cx, fY, mPntLabel);
 				}
 				else
 				{
-					string sDate = hrList.logdate.Substring(5, 5);
+					string sDate = hrLast.logdate.Substring(5, 5);
 					canvas.DrawText(sDate.TrimStart(new[] { '0' }), cx, fY, mPntLabel);
 				}
 

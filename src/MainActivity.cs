@@ -48,7 +48,7 @@ namespace SKeeperMama.Droid
         public static bool mbNeedToSendCmd = false; // 모드 전송
 
         long mnBackPressTime = 0;
-        Toast mnBackToast;
+        Toast mBackToast;
 
 
         //////////////////////////////////////////////////////////////////////////////////
@@ -202,12 +202,12 @@ namespace SKeeperMama.Droid
             if (JavaSystem.CurrentTimeMillis() > mnBackPressTime + 2000)
             {
                 mnBackPressTime = JavaSystem.CurrentTimeMillis();
-                mnBackToast = Toast.MakeText(this, "Press 'Back' button again", ToastLength.Short);
-                mnBackToast.Show();
+                mBackToast = Toast.MakeText(this, "Press 'Back' button again", ToastLength.Short);
+                mBackToast.Show();
             }
             else if (JavaSystem.CurrentTimeMillis() <= mnBackPressTime + 2000)
             {
-                mnBackToast.Cancel();
+                mBackToast.Cancel();
                 base.OnBackPressed();
                 Finish();
             }
@@ -218,9 +218,9 @@ namespace SKeeperMama.Droid
         private void Initialize()
         {
             mbHeadsetPluged = false;
-            // Every branch of getModelIndex returns VoiceRecognition. The model checks only change
+            // Every branch of getModelAudioSource returns VoiceRecognition. The model checks only change
             // settings for the SD49 and SM-N910 prefixes, where audio mode is forced.
-            AudioReader.mnAudioSource = getModelIndex();
+            AudioReader.mnAudioSource = getModelAudioSource();
 
             mnBluetoothPowerOn = 0;
             mBTListener = new BluetoothBaseListener();
@@ -314,7 +314,7 @@ namespace SKeeperMama.Droid
         }
 
 
-        public static AudioSource getModelIndex()
+        public static AudioSource getModelAudioSource()
         {
             string sModel = Android.OS.Build.Model.ToUpper();
             //Model:SHV-E210L  SHV-E210S 54KAT
@@ -416,7 +416,7 @@ namespace SKeeperMama.Droid
                     return;
 
                 // Data communication is used only when the audio mode is not forced. The models
-                // that getModelIndex forces therefore skip it, and the SCO branch below handles
+                // that getModelAudioSource forces therefore skip it, and the SCO branch below handles
                 // their events.
                 MZBluetooth.Inst().mbUseDataComm = !SettingInfo.mCurrSettings.audiomodeforced;
                 // Resetting this to -1 means no mode counts as sent for the new connection.

@@ -194,9 +194,9 @@ namespace SKeeperMama.Droid
 				{
 					var bitmap = Bitmap.CreateBitmap(1200, 640, Bitmap.Config.Rgb565);
 					Canvas canvas = new Canvas(bitmap);
-					Paint paint2 = new Paint();
-					paint2.TextSize = 50;
-					paint2.Color = Color.Black;
+					Paint paint = new Paint();
+					paint.TextSize = 50;
+					paint.Color = Color.Black;
 					canvas.DrawColor(Color.White);
 					var sShareLines = share_message.Split('\n');
 					int nYPos = 100;
@@ -204,7 +204,7 @@ namespace SKeeperMama.Droid
 					// second-last line is copied to the clipboard.
 					for (var iLine = 0; iLine < sShareLines.Length - 4; iLine++)
 					{
-						canvas.DrawText(sShareLines[iLine], 20, nYPos, paint2);
+						canvas.DrawText(sShareLines[iLine], 20, nYPos, paint);
 						nYPos += 70;
 					}
 
@@ -294,11 +294,11 @@ namespace SKeeperMama.Droid
 					ftp.Host = Setting.msFTPHost;
 					ftp.ConnectTimeout = 5000;
 
-					byte[] bufHTml = Encoding.UTF8.GetBytes(sHTMLText);
+					byte[] bufHTML = Encoding.UTF8.GetBytes(sHTMLText);
 					// The HTML page is written first, then the sound file it links to.
 					using (Stream fileStream = ftp.OpenWrite("hbsounds/" + sHTMLFileName))
 					{
-						fileStream.Write(bufHTml, 0, bufHTml.Length);
+						fileStream.Write(bufHTML, 0, bufHTML.Length);
 						fileStream.Close();
 					}
 					using (Stream fileStream = ftp.OpenWrite("hbsounds/" + sFilePath))

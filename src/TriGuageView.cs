@@ -156,10 +156,10 @@ namespace SKeeperMama.Droid
 			base.OnElementChanged(e);
 			if (e.OldElement == null)
 			{
-				var mpTriGuideView = new TriGuageView(Context);
-				mpTriGuideView.mpGuage = e.NewElement;
-				mpTriGuideView.SetPaint();
-				SetNativeControl(mpTriGuideView);
+				var triGuageView = new TriGuageView(Context);
+				triGuageView.mpGuage = e.NewElement;
+				triGuageView.SetPaint();
+				SetNativeControl(triGuageView);
 			}
 		}
 	}
