@@ -478,7 +478,7 @@ namespace SKeeperMama.Droid
 		{
 			if (!mbIsRecording)
 				return;
-			while (!mbRecStart)
+			if (!mbRecStart)
 				return;                                                 // countdown
 			// During the countdown, StartRecord sets the head to the buffer size, so no data is
 			// available until writeBTData moves it.
@@ -644,7 +644,7 @@ namespace SKeeperMama.Droid
 
 		public static string getCurrentTimeStamp ()
 		{   // 20141223
-			string format = ("yyyy-MM-dd HH_mm_ss");
+			string format = "yyyy-MM-dd HH_mm_ss";
 			System.Globalization.DateTimeFormatInfo info = new System.Globalization.DateTimeFormatInfo ();
 			return DateTime.Now.ToString (format, info);
 		}
@@ -857,7 +857,6 @@ namespace SKeeperMama.Droid
 				}
 				mWaveIndex = nLen;
 				Array.Copy(buf, mRawBuffer, nLen);
-                mWaveIndex = nLen;
 			}
 			convertData(nMode, bPlay);
 		}

@@ -77,7 +77,7 @@ namespace SKeeperMama.Droid
 
 			for (int i = 0; i < nLen; i++)
 			{
-				short sData1 = (sData[i]);
+				short sData1 = sData[i];
 
 				// The short product is computed as an int, which is at most 32768² = 2^30 and
 				// cannot overflow. The long sum keeps many such squares from overflowing.

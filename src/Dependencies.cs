@@ -237,7 +237,7 @@ namespace SKeeperMama.Droid
                 // scaled to 500 x 500.
                 intent.PutExtra("aspectX", 500);
                 intent.PutExtra("aspectY", 500);
-                intent.PutExtra("output", global::Android.Net.Uri.FromFile(tempImageFile)); ;
+                intent.PutExtra("output", global::Android.Net.Uri.FromFile(tempImageFile));
                 Intent i = new Intent(intent);
                 // Only the first activity that handles the crop intent is used, started explicitly
                 // so no chooser appears.

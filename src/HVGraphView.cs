@@ -180,7 +180,7 @@ namespace SKeeperMama.Droid
 
 			// Mode 20 draws the PSI/condition series; the other modes draw bpm with regulation or
 			// level.
-			bool bReg = !(HistoryView.mnHistoryMode == 20);
+			bool bReg = HistoryView.mnHistoryMode != 20;
 			int i;
 			// DrawLines takes four floats per segment, so n points need (n-1)*4. Each point fills
 			// the end of the previous segment (i*4-2, i*4-1) and the start of the next (i*4,
@@ -400,11 +400,7 @@ namespace SKeeperMama.Droid
 
 				// Building today's date with the same yyyy/MM/dd layout lets it be compared with
 				// logdate as a string; the first 10 characters drop the time.
-				var iuu = "yyyy/MM/dd HH:mm:ss";
-				var dfi = new System.Globalization.DateTimeFormatInfo();
-				var dtNow = DateTime.Now;
-				var strToday = dtNow.ToString(iuu, dfi);
-				strToday = strToday.Substring(0, 10);
+				var strToday = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", new System.Globalization.DateTimeFormatInfo()).Substring(0, 10);
 
 				var hrLast = mpGraphCtrl.mListResult[mcResults - 1];
 				if (hrLast.logdate.CompareTo(strToday) == 0)
@@ -423,7 +419,7 @@ namespace SKeeperMama.Droid
 				}
 
 				// Scrolls to the newest slot; this assumes the parent is a HorizontalScrollView.
-				var scroll = (Parent as Android.Widget.HorizontalScrollView);
+				var scroll = Parent as HorizontalScrollView;
 				scroll.ScrollX = (int)((mcResults - 1) * mfBarAreaWidth * mfWRatio);
 			}
 		}

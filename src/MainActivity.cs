@@ -99,8 +99,7 @@ namespace SKeeperMama.Droid
             // of top padding to leave room for it.
             if (App.mnOSVer >= 19)
             {
-                global::Android.Views.Window w = this.Window;
-                w.SetFlags(global::Android.Views.WindowManagerFlags.TranslucentStatus, global::Android.Views.WindowManagerFlags.TranslucentStatus);
+                Window.SetFlags(WindowManagerFlags.TranslucentStatus, WindowManagerFlags.TranslucentStatus);
                 LayoutParam.PADDING_TOP = 70;
             }
             else
@@ -177,7 +176,7 @@ namespace SKeeperMama.Droid
             }
 
             ////////////////////////////////////////////////////////////////////////
-            if (!(Xamarin.Forms.Application.Current.MainPage.GetType() == typeof(IntroView)))
+            if (Xamarin.Forms.Application.Current.MainPage.GetType() != typeof(IntroView))
             {
                 MasterDetailPage main = (MasterDetailPage)Xamarin.Forms.Application.Current.MainPage;
                 if (main != null)
@@ -297,8 +296,7 @@ namespace SKeeperMama.Droid
             // toast shows only when SendMozartModeCmd returns true.
             if (MZBluetooth.Inst().isMbMozartConnected())
             {
-                bool ra = MZBluetooth.Inst().SendMozartModeCmd(ProfileInfo.mPfCurr.mode);
-                if (ra == true)
+                if (MZBluetooth.Inst().SendMozartModeCmd(ProfileInfo.mPfCurr.mode))
                 {
                     // Static callers can run off the UI thread, so the toast is posted through
                     // RunOnUiThread.

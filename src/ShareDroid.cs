@@ -33,7 +33,7 @@ namespace SKeeperMama.Droid
 		{
 			string sTitle = Util.GetShareTitle();
 			var fileUris = new ArrayList();
-			long time = (long)JavaSystem.CurrentTimeMillis();
+			long time = JavaSystem.CurrentTimeMillis();
 			string sFileHeader = "Heart_" + time;
 			AudioUtils.setData(null, ProfileInfo.mPfCurr.mode, false);
 			var sWaveFile = sFileHeader + ".wav";
@@ -266,7 +266,7 @@ namespace SKeeperMama.Droid
 			}
 			mFTPWait.Reset();
 			string sHTMLFileName = null;
-			(new Java.Lang.Thread((Java.Lang.IRunnable)new Java.Lang.Runnable(() =>
+			new Java.Lang.Thread(new Java.Lang.Runnable(() =>
 			{
 				// Everything up to the upload can throw too; any failure gives null and still releases the caller.
 				try
@@ -314,7 +314,7 @@ namespace SKeeperMama.Droid
 				}
 				mFTPWait.Set();
 
-			}))).Start();
+			})).Start();
 
 			mFTPWait.WaitOne();
 
