@@ -60,7 +60,7 @@ namespace SKeeperMama.Droid
 		private static System.Threading.Thread mRecordingThread = null;
 
 		private static readonly float[] afLastValues = new float[COUNT_FOR_RMS_X_SEC];
-		public static int mnAudioSource = 0;                // 0: BD(Broad Data) 1:Line-In 2:inner MIC
+		public static int mnAudioSource = AUDIO_SOURCE_BLUETOOTH_AD;                // 0: BD(Broad Data) 1:Line-In 2:inner MIC
 
 		private static int mnTailBTDRBuf = 0;       // Tail index of buffer with data received from mozart
 		private static int mnHeadBTDRBuf = 0;       // Index of buffer with analyzed data received from mozart
@@ -109,8 +109,8 @@ namespace SKeeperMama.Droid
 		{
 			if (buffer != null) {
 				int nLen = buffer.Limit ();
-				if (nLen > 480000) {
-					nLen = 480000;
+				if (nLen > MAX_SAMPLES) {
+					nLen = MAX_SAMPLES;
 				}
 				buffer.Get (mRawBuffer, 0, nLen);
 				mWaveIndex = nLen;
@@ -128,7 +128,7 @@ namespace SKeeperMama.Droid
 			int prevHB = 0;                         // previous Hart beat value 
 			SetBiquadMode (nMode);
 			bool bHeadsetPluged = MainActivity.mbHeadsetPluged;
-			BTSoundProc.BTReset (nMode == 2 ? 0 : 1, 0); // default BP 0:IFBP 1:HRBP
+			BTSoundProc.BTReset (nMode == ProfileInfo.MODE_FETAL ? 0 : 1, 0); // default BP 0:IFBP 1:HRBP
 
 			BTSoundProc.InitBiquadOtherParam ();
 			SetInputGain ();
@@ -172,7 +172,7 @@ namespace SKeeperMama.Droid
 			}
 			mnTailWI = 0;
 			MainActivity.mbHeadsetPluged = bHeadsetPluged;
-			if (nMode == 2) {       // fetal 
+			if (nMode == ProfileInfo.MODE_FETAL) {       // fetal 
 				ClearFBValues (true);
 				// Called once per beat counted, so the fetal BPM estimate is advanced for each
 				// beat.
@@ -184,7 +184,7 @@ namespace SKeeperMama.Droid
 
 		private static void SetBiquadMode (int nMode)
 		{
-			if (nMode == 2) {
+			if (nMode == ProfileInfo.MODE_FETAL) {
 				mnModeInBQ = 1;
 			} else {
 				mnModeInBQ = 0;
@@ -300,7 +300,7 @@ namespace SKeeperMama.Droid
 				}
 				if (mbRecordWaveAll) {
 					string szFileName = string.Format ("{0}/{1}_[{2}]_BD", Android.OS.Environment.ExternalStorageDirectory.Path, getCurrentTimeStamp (), Build.Model);
-					szFileName += ProfileInfo.mPfCurr.mode == 0 ? "_Man.wav" : (ProfileInfo.mPfCurr.mode == 1 ? "_Woman.wav" : (ProfileInfo.mPfCurr.mode == 3 ? "_Animal.wav" : "_Fetal.wav"));
+					szFileName += ProfileInfo.mPfCurr.mode == ProfileInfo.MODE_MAN ? "_Man.wav" : (ProfileInfo.mPfCurr.mode == ProfileInfo.MODE_WOMAN ? "_Woman.wav" : (ProfileInfo.mPfCurr.mode == ProfileInfo.MODE_ANIMAL ? "_Animal.wav" : "_Fetal.wav"));
 					fos = new FileOutputStream (szFileName);
 					// Reserves 44 bytes for the WAV header. The real header is written over these
 					// bytes once recording ends.
@@ -787,7 +787,7 @@ namespace SKeeperMama.Droid
 				{
 					FileOutputStream fos = null;      // for debug.
 					string szFileName = string.Format("{0}/{1}_[{2}]_{3:0.000}", Android.OS.Environment.ExternalStorageDirectory.Path, getCurrentTimeStamp(), Build.Model, mfLevelComp);
-					szFileName += ProfileInfo.mPfCurr.mode == 0 ? "_Man.wav" : (ProfileInfo.mPfCurr.mode == 1 ? "_Woman.wav" : (ProfileInfo.mPfCurr.mode == 3 ? "_Animal.wav" : "_Fetal.wav"));
+					szFileName += ProfileInfo.mPfCurr.mode == ProfileInfo.MODE_MAN ? "_Man.wav" : (ProfileInfo.mPfCurr.mode == ProfileInfo.MODE_WOMAN ? "_Woman.wav" : (ProfileInfo.mPfCurr.mode == ProfileInfo.MODE_ANIMAL ? "_Animal.wav" : "_Fetal.wav"));
 					try
 					{
 						fos = new FileOutputStream(szFileName);
@@ -851,9 +851,9 @@ namespace SKeeperMama.Droid
 			if (buf != null)
 			{
 				int nLen = buf.Length;
-				if (nLen > 480000)
+				if (nLen > MAX_SAMPLES)
 				{
-					nLen = 480000;
+					nLen = MAX_SAMPLES;
 				}
 				mWaveIndex = nLen;
 				Array.Copy(buf, mRawBuffer, nLen);
@@ -1110,7 +1110,7 @@ namespace SKeeperMama.Droid
 				} else
 					break;
 			}
-			while (mbIsRecording && mWaveIndex < (480000)) {       // BufferLimit waiting .
+			while (mbIsRecording && mWaveIndex < MAX_SAMPLES) {       // BufferLimit waiting .
 				int offInput = mnTailWI - mWaveIndex;
 				if (offInput >= (nGap * 4))
 					break;

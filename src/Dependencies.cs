@@ -456,7 +456,7 @@ namespace SKeeperMama.Droid
         {
             // The header always declares LC, matching AAC_PROFILE used when configuring the
             // encoder.
-            int profile = 2;
+            int profile = AAC_PROFILE;
             int freqIdx = mAACFreqIndex;
             int chanCfg = mAACChannel;
 

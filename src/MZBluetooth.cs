@@ -168,7 +168,7 @@ namespace SKeeperMama.Droid
 			}
 			catch (Java.IO.IOException e)
 			{
-				Android.Util.Log.Error("AppTrace", "RFCOMM connect: " + e.Message);
+				Android.Util.Log.Error(Setting.strDebugTag, "RFCOMM connect: " + e.Message);
 				CloseSocket();
 				return false;
 			}

@@ -244,13 +244,13 @@ namespace SKeeperMama.Droid
         {
             base.OnActivityResult(requestCode, resultCode, data);
 
-            if (requestCode == 0x0501)
+            if (requestCode == Dependencies.REQ_CODE_PICK_CROP)
             {   //picture (crop)
                 // Wakes the thread waiting on mWaitCropEvent. Since it is AutoReset, exactly one
                 // waiter is released for each result.
                 mWaitCropEvent.Set();
             }
-            else if (requestCode == 0x0502)
+            else if (requestCode == Dependencies.REQ_CODE_PICK_AUDIO)
             {
                 // A cancelled or failed pick sets the song URI to null, so the waiter can tell
                 // there was no selection.
@@ -267,7 +267,7 @@ namespace SKeeperMama.Droid
                 if (MZBluetooth.Inst().mBluetoothAdapter.IsEnabled)
                 {
                     mnBluetoothPowerOn = 2;
-                    Android.Util.Log.Debug("AppTrace", "oAR, BT turn on by user");
+                    Android.Util.Log.Debug(Setting.strDebugTag, "oAR, BT turn on by user");
 
                     Intent settingsIntent = new Intent("android.settings.BLUETOOTH_SETTINGS");
                     mActivity.StartActivity(settingsIntent);
@@ -345,7 +345,7 @@ namespace SKeeperMama.Droid
 
         public void BluetoothServiceConnected(int profile, IBluetoothProfile proxy)
         {
-            Android.Util.Log.Debug("AppTrace", "App 2.0 - BluetoothServiceConnected : " + MZBluetooth.Inst().isMbMozartConnected());
+            Android.Util.Log.Debug(Setting.strDebugTag, "App 2.0 - BluetoothServiceConnected : " + MZBluetooth.Inst().isMbMozartConnected());
 
             // Moves a pending request (1) to 2 once the profile service connects, so OnDestroy
             // will turn the adapter back off.
@@ -359,7 +359,7 @@ namespace SKeeperMama.Droid
         {
             // Asking the user to enable Bluetooth happens only for profile 0. The result comes
             // back in OnActivityResult with request code 0x100.
-            if (profile == 0)
+            if (profile == MZBluetooth.PROFILE_HEADSET)
             {
                 {
                     Android.Content.Intent enableIntent = new Android.Content.Intent(BluetoothAdapter.ActionRequestEnable);
@@ -425,9 +425,9 @@ namespace SKeeperMama.Droid
                     MainActivity.UpdateMozartConnected(true);
                 }
 
-                App.HideDialog(4);
-                App.HideDialog(5);
-                Android.Util.Log.Debug("AppTrace", "acl connect");
+                App.HideDialog(App.DIALOG_WAIT_MOZART);
+                App.HideDialog(App.DIALOG_DISCONNECTED);
+                Android.Util.Log.Debug(Setting.strDebugTag, "acl connect");
             }
             else if (intent.Action == "android.bluetooth.device.action.ACL_DISCONNECTED")
             {
@@ -435,7 +435,7 @@ namespace SKeeperMama.Droid
                 // decision uses the state from before the disconnect was processed.
                 bool bIsRecording = CSKMZAudio.mbIsRecording;
                 
-                Android.Util.Log.Debug("AppTrace", "@@bluetooth disconnect");
+                Android.Util.Log.Debug(Setting.strDebugTag, "@@bluetooth disconnect");
                 bool bIsSK = MZBluetooth.Inst().ActionAclDisconnected(intent);
                 // Only a disconnect that ActionAclDisconnected reports as the stethoscope stops
                 // recording and shows dialog 5. Dialog 4 is hidden for every disconnect.
@@ -448,9 +448,9 @@ namespace SKeeperMama.Droid
 
 
                     MainActivity.UpdateMozartConnected(false);
-                    App.ShowDialog(5);
+                    App.ShowDialog(App.DIALOG_DISCONNECTED);
                 }
-                App.HideDialog(4);
+                App.HideDialog(App.DIALOG_WAIT_MOZART);
             }
             else if (MZBluetooth.Inst().mbUseDataComm == false)
             {
@@ -461,11 +461,11 @@ namespace SKeeperMama.Droid
                     int audioState = intent.GetIntExtra("android.media.extra.SCO_AUDIO_STATE", -1);
                     if (audioState == 1)  // EXTRA_SCO_AUDIO_STATE_CONNECTED
                     {
-                        Android.Util.Log.Debug("AppTrace", "+SCO connect");
+                        Android.Util.Log.Debug(Setting.strDebugTag, "+SCO connect");
                     }
                     else if (audioState == 0) // EXTRA_SCO_AUDIO_STATE_DISCONNECTED
                     {
-                        Android.Util.Log.Debug("AppTrace", "-SCO disconnect");
+                        Android.Util.Log.Debug(Setting.strDebugTag, "-SCO disconnect");
                         if (CSKMZAudio.mbIsRecording)
                         {
                             // If the SCO link drops before the recording has really started, the
