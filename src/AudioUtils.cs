@@ -1077,11 +1077,11 @@ namespace SKeeperMama.Droid
 
 				if (offInput >= FFT_SAMPLES) {
 					if (player != null) {
-						short[] nTemp = new short[FFT_SAMPLES];
+						short[] sTemp = new short[FFT_SAMPLES];
 						for (int i = 0; i < FFT_SAMPLES; i++) {
-							nTemp [i] = (short)Math.Clamp (mRawBuffer [mnPlayedIndex + i] * 8, short.MinValue, short.MaxValue); // speaker volume
+							sTemp [i] = (short)Math.Clamp (mRawBuffer [mnPlayedIndex + i] * 8, short.MinValue, short.MaxValue); // speaker volume
 						}
-						player.Write (nTemp, 0, FFT_SAMPLES);
+						player.Write (sTemp, 0, FFT_SAMPLES);
 					}
 					mnPlayedIndex += FFT_SAMPLES;
 				} else {

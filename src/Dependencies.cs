@@ -356,18 +356,18 @@ namespace SKeeperMama.Droid
 
                 alert.SetTitle("Skeepr Mama");
                 alert.SetCancelable(false);
-                string szMessage;
+                string szButton;
                 if (App.mCurrLZ == App.enumLZ.ENG)
                 {
-                    szMessage = "OK";
+                    szButton = "OK";
                     alert.SetMessage("SKeeper is not connected. This will move to Bluetooth Setting.");
                 }
                 else
                 {
-                    szMessage = "확인";
+                    szButton = "확인";
                     alert.SetMessage("SKeeper가 연결되어 있지 않습니다. 블루투스 세팅 화면으로 이동합니다.");
                 }
-                alert.SetPositiveButton(szMessage, (e, a) =>
+                alert.SetPositiveButton(szButton, (e, a) =>
                 {
                     var intent = new Intent("android.settings.BLUETOOTH_SETTINGS");
                     MainActivity.mActivity.StartActivity(intent);
